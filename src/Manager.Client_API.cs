@@ -44,6 +44,7 @@ namespace Server
         static SqlAPI Sql_handler;
 
         public static DealerInfoType Dealer_info;
+        public static ServerSettingsInfo Server_settings;
 
         #region Getters And Setters
         #region Robot Communication

@@ -244,6 +244,7 @@ namespace Server
                                         {
                                             Saerch_mode = SearchRobotComPortMode.singel_port;
                                             Search_robot_com_ports = new List<string> { com_port };
+                                            Update_setting_last_com();
                                             Start_robot_communication();
                                             break;
                                         }

@@ -33,11 +33,9 @@ namespace Server.API
                 long num_out = Response_info[Manager.Get_robot_api_message_id("bit")].api_parameters[1].parameter;
                 long num_in = Response_info[Manager.Get_robot_api_message_id("bit")].api_parameters[2].parameter;
                 // Two 16-bit words are joined into one code, word 3 high and word 4 low, masked
-                // first so a sign-extended negative short cannot spill into the upper bits. The
-                // shift distance comes from a constant with an unrelated name, so changing that
-                // constant changes this packing.
-                long error_codes = (Response_info[Manager.Get_robot_api_message_id("bit")].api_parameters[3].parameter & 0xFFFF) << API_MSG_TYPE_RC_TELEMETRY_DRIVE_RIGHT_PWM | Response_info[Manager.Get_robot_api_message_id("bit")].api_parameters[4].parameter & 0xFFFF;
-                long warning_codes = (Response_info[Manager.Get_robot_api_message_id("bit")].api_parameters[5].parameter & 0xFFFF) << API_MSG_TYPE_RC_TELEMETRY_DRIVE_RIGHT_PWM | Response_info[Manager.Get_robot_api_message_id("bit")].api_parameters[6].parameter & 0xFFFF;
+                // first so a sign-extended negative short cannot spill into the upper bits.
+                long error_codes = (Response_info[Manager.Get_robot_api_message_id("bit")].api_parameters[3].parameter & 0xFFFF) << 16 | Response_info[Manager.Get_robot_api_message_id("bit")].api_parameters[4].parameter & 0xFFFF;
+                long warning_codes = (Response_info[Manager.Get_robot_api_message_id("bit")].api_parameters[5].parameter & 0xFFFF) << 16 | Response_info[Manager.Get_robot_api_message_id("bit")].api_parameters[6].parameter & 0xFFFF;
 
                 List<string> names = new List<string> { };
                 List<string> results = new List<string> { };

@@ -1,0 +1,433 @@
+using static GlobalVariables;
+using Server.Communication_Types;
+using Server.Device_Types;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Threading;
+
+namespace Server.API
+{
+    /// <summary>
+    /// Robot diagnostic API, the protocol common to all robots.
+    /// <para>Frame: 0x7E, message id, 0 = request / 1 = reply, 0, payload length (2 bytes), payload, checksum (sum of the bytes before it).</para>
+    /// <para>Words are little-endian; parameter values are 32 bit signed, low word first.</para>
+    /// </summary>
+    public class RobotAPI : DeviceTypeAPI
+    {
+        const byte FRAME_START = 0x7E;
+        const byte FRAME_REPLY = 1;
+        const int FRAME_HEADER_LENGTH = 6;
+        const int MAX_API_PARAMETERS = 100;
+
+        public enum Robot3ModelNumber { RX100 = 1, RX600 = 2, KX1000 = 3, RX1000 = 4 }
+        public enum Robot3PriorityModelNumber { RX100_RX600 = 10, KX1000 = 11, RX1000 = 12 }
+
+        public List<ResponseInfoType> Response_info => Manager.Response_info;
+        protected int Bit_test_id;
+        public static long Requested_eeprom_param_value;
+        public AutoResetEvent Eeprom_params_received = new AutoResetEvent(false);
+        public int Received_string_id;
+
+        AutoResetEvent[] reply_received;
+        readonly List<byte> incoming_data = new List<byte>();
+        CommunicationTypeAPI communication_device;
+
+        /// <summary> The link to the robot, it carries over to the API of a newly found robot type </summary>
+        public CommunicationTypeAPI Robot_communication_device
+        {
+            get { return communication_device; }
+            set
+            {
+                communication_device = value;
+                if (value != null)
+                    value.Data_received = Add_incoming_data;
+            }
+        }
+
+        protected RobotAPI(ConnectionType connection_type)
+        {
+            Robot_communication_device = Manager.Robot_api?.Robot_communication_device;
+            Set_Connection_Type(connection_type);
+
+            int messages_count = Enum_values("ApiMessageId").Max() + 1;
+            Manager.Response_info = Enumerable.Range(0, messages_count).Select(message_id => new ResponseInfoType
+            {
+                api_parameters = Enumerable.Range(0, MAX_API_PARAMETERS).Select(index => new ApiParameterType()).ToArray()
+            }).ToList();
+            reply_received = Enumerable.Range(0, messages_count).Select(message_id => new AutoResetEvent(false)).ToArray();
+
+            GlobalVariables.Eeprom_param_values = Enum_values("EepromParameterId").Select(parameter_id => new EepromParamValueType { Parameter_id = parameter_id }).ToList();
+            GlobalVariables.Telemetry_data_dictionary = Get_enum_names("TelemetryId").ToDictionary(item => item.Value, item => item.Key);
+            GlobalVariables.Analog_data_dictionary = Get_enum_names("AnalogDataId").ToDictionary(item => item.Value, item => item.Key);
+            GlobalVariables.Eeprom_string_dictionary = Get_enum_names("EepromStringId").ToDictionary(item => item.Value, item => item.Key);
+        }
+
+        #region Enums
+        IEnumerable<int> Enum_values(string enum_name)
+        {
+            return Enum.GetValues(GetType().GetNestedType(enum_name)).Cast<int>();
+        }
+
+        Dictionary<int, string> Get_enum_names(string enum_name)
+        {
+            Type enum_type = GetType().GetNestedType(enum_name);
+            return Enum_values(enum_name).ToDictionary(value => value, value => Enum.GetName(enum_type, value));
+        }
+
+        public Dictionary<int, string> Get_eeprom_param_names()
+        {
+            return Get_enum_names("EepromParameterId");
+        }
+
+        public Dictionary<int, string> Get_eeprom_string_names()
+        {
+            return Get_enum_names("EepromStringId");
+        }
+
+        public Dictionary<int, string> Get_miscellaneous_names()
+        {
+            return Get_enum_names("MiscellaneousType");
+        }
+        #endregion
+
+        #region Connection
+        public ConnectionType Get_robot_connection_type()
+        {
+            return Connection_type;
+        }
+
+        public void Set_Connection_Type(ConnectionType connection_type)
+        {
+            Connection_type = connection_type;
+            if (connection_type == ConnectionType.Serial_port && !(Robot_communication_device is SerialPortDevice))
+                Robot_communication_device = new SerialPortDevice();
+        }
+
+        /// <summary>
+        /// Open the port when needed and ask for the robot configuration
+        /// </summary>
+        /// <returns>Robot type, None if no robot answered</returns>
+        public RobotType Find_robot(string com_port)
+        {
+            if (Robot_communication_device is SerialPortDevice serial_port && (!serial_port.Is_open() || serial_port.Get_port_name() != com_port))
+            {
+                serial_port.Close();
+                serial_port.Port_name = com_port;
+                serial_port.Open(3, false);
+            }
+            return Robot_get_configuration(true, Manager.SHORT_TIME_FOR_ROBOT_RESPONSE);
+        }
+
+        public bool Wait_for_ble_connection(int timeout)
+        {
+            throw new NotImplementedException();
+        }
+
+        public bool Wait_for_uart_connection(int timeout)
+        {
+            throw new NotImplementedException();
+        }
+        #endregion
+
+        #region Send
+        bool Send_message(string message_name, IEnumerable<int> values = null, bool wait_for_ack = false, int max_waiting_time = 0, byte[] data = null)
+        {
+            return Send_message(Manager.Get_robot_api_message_id(message_name), values, wait_for_ack, max_waiting_time, data);
+        }
+
+        /// <summary>
+        /// Send a request to the robot
+        /// </summary>
+        /// <returns>false if it could not be sent, or no reply came in time when waiting for it</returns>
+        bool Send_message(int message_id, IEnumerable<int> values, bool wait_for_ack, int max_waiting_time, byte[] data)
+        {
+            byte[] payload = (values ?? Enumerable.Empty<int>()).SelectMany(BitConverter.GetBytes).Concat(data ?? new byte[0]).ToArray();
+            List<byte> frame = new List<byte> { FRAME_START, (byte)message_id, 0, 0, (byte)payload.Length, (byte)(payload.Length >> 8) };
+            frame.AddRange(payload);
+            frame.Add((byte)frame.Sum(value => value));
+
+            reply_received[message_id].Reset();
+            if (Robot_communication_device == null || !Robot_communication_device.Send(frame.ToArray()))
+                return false;
+            return !wait_for_ack || reply_received[message_id].WaitOne(max_waiting_time);
+        }
+
+        public RobotType Robot_get_configuration(bool wait_for_ack, int max_waiting_time)
+        {
+            if (!Send_message("configuration", null, wait_for_ack, max_waiting_time))
+                return RobotType.None;
+            if (wait_for_ack)
+                return (RobotType)Response_info[Manager.Get_robot_api_message_id("configuration")].api_parameters[0].parameter;
+            return Manager.Robot_info.Robot_type;
+        }
+
+        public void Robot_connector_keep_alive(int value)
+        {
+            Send_message("connector_keep_alive", new[] { value });
+        }
+
+        public void Robot_reset_sleep_counter(int value)
+        {
+            Send_message("reset_sleep_counter", new[] { value });
+        }
+
+        public void Robot_set_debug_misc_bitmap(uint value, int second = 0)
+        {
+            Send_message("debug_misc_bitmap_set", new[] { (int)value, second });
+        }
+
+        public void Robot_get_debug_misc_bitmap(int value)
+        {
+            Send_message("debug_misc_bitmap_get", new[] { value });
+        }
+
+        public void Robot_get_eeprom_param(short index)
+        {
+            Send_message("eeprom_param_get", new int[] { index });
+        }
+
+        public void Robot_get_eeprom_params(int api_message_id, short first_param_index, short last_param_index, bool get_default_params, bool wait_for_ack, int max_waiting_time)
+        {
+            Send_message(api_message_id, new int[] { first_param_index, last_param_index }, wait_for_ack, max_waiting_time, null);
+        }
+
+        public bool Robot_set_eeprom_param(int param_id, uint param_value)
+        {
+            return Send_message("eeprom_param_set", new[] { param_id, (int)param_value }, true, Manager.SHORT_TIME_FOR_ROBOT_RESPONSE);
+        }
+
+        public void Robot_get_eeprom_string(int string_index, bool wait_for_ack, int max_waiting_time)
+        {
+            Send_message("eeprom_string_get", new[] { string_index }, wait_for_ack, max_waiting_time);
+        }
+
+        public bool Robot_set_eeprom_string(int string_id, string value)
+        {
+            return Send_message("eeprom_string_set", new[] { string_id }, true, Manager.SHORT_TIME_FOR_ROBOT_RESPONSE, Encoding.ASCII.GetBytes(value));
+        }
+
+        public void Robot_get_analog_data()
+        {
+            Send_message("analog_data");
+        }
+
+        public void Robot_get_telemetry()
+        {
+            Send_message("telemetry");
+        }
+
+        public void Set_robot_date_time()
+        {
+            DateTime now = DateTime.Now;
+            Send_message("date_time_set", new[] { now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second });
+        }
+
+        public void Robot_start_bit(byte test_type, string test_name, Dictionary<int, string> param_to_change)
+        {
+        }
+
+        public void Robot_start_bit(byte test_type, int test_id, Dictionary<int, string> param_to_change)
+        {
+        }
+
+        public void Robot_automatic_operation(List<byte> parameters)
+        {
+            Send_message("automatic_operation", parameters.Select(value => (int)value));
+        }
+
+        public bool Factory_default_performe(FactoryDefaultType factory_default_type, bool wait_for_ack, int max_waiting_time)
+        {
+            return Send_message("factory_default", new[] { (int)factory_default_type }, wait_for_ack, max_waiting_time);
+        }
+
+        public bool Reset(bool wait_for_ack, int max_waiting_time)
+        {
+            return Send_message("reset", null, wait_for_ack, max_waiting_time);
+        }
+
+        public bool Dummy(int max_waiting_time)
+        {
+            return Send_message("dummy", null, true, max_waiting_time);
+        }
+
+        public void Final_test_enable()
+        {
+            Send_message("final_test_enable");
+        }
+
+        public bool Robot_send_miscellaneous(int miscellaneous_type, List<byte> parameters, bool wait_for_ack, int max_waiting_time)
+        {
+            IEnumerable<int> values = new[] { miscellaneous_type }.Concat((parameters ?? new List<byte>()).Select(value => (int)value));
+            return Send_message("miscellaneous", values, wait_for_ack, max_waiting_time);
+        }
+
+        public void Robot_fake_button_press(byte button_index)
+        {
+            Send_message("fake_button_press", new int[] { button_index });
+        }
+
+        public void Mow_motors_enable(short time, byte left_pwm, byte right_pwm, byte left_direction, byte right_direction)
+        {
+            Send_message("mow_motors", new int[] { time, left_pwm, right_pwm, left_direction, right_direction });
+        }
+
+        public void Drive_motors_enable(byte left_direction, byte right_direction, byte left_pwm, byte right_pwm)
+        {
+            Send_message("drive_motors", new int[] { left_direction, right_direction, left_pwm, right_pwm });
+        }
+        #endregion
+
+        #region Logs and lawn options
+        public void Erase_operation_log()
+        {
+        }
+
+        public void Erase_battery_run_time_log()
+        {
+        }
+
+        public object Get_operation_events_log_table()
+        {
+            throw new NotImplementedException();
+        }
+
+        public object Get_battery_run_time_log_table()
+        {
+            throw new NotImplementedException();
+        }
+
+        public object Get_lawn_options_table()
+        {
+            throw new NotImplementedException();
+        }
+
+        public LawnOptionsInfo Get_lawn_options_info()
+        {
+            throw new NotImplementedException();
+        }
+
+        public LawnOptionsAlternativeInfo Get_lawn_options_alternative_info()
+        {
+            throw new NotImplementedException();
+        }
+
+        public bool Send_lawn_options_info(LawnOptionsInfo lawn_options_info)
+        {
+            throw new NotImplementedException();
+        }
+
+        public bool Send_lawn_options_info(LawnOptionsAlternativeInfo lawn_options_alternative_info)
+        {
+            throw new NotImplementedException();
+        }
+        #endregion
+
+        #region Receive
+        /// <summary>
+        /// Collect the incoming bytes into frames and analyze every whole reply
+        /// </summary>
+        void Add_incoming_data(byte[] data)
+        {
+            incoming_data.AddRange(data);
+            while (true)
+            {
+                int start_index = incoming_data.IndexOf(FRAME_START);
+                incoming_data.RemoveRange(0, start_index == -1 ? incoming_data.Count : start_index);
+                if (incoming_data.Count < FRAME_HEADER_LENGTH)
+                    return;
+                int frame_length = FRAME_HEADER_LENGTH + (incoming_data[4] | incoming_data[5] << 8) + 1;
+                if (incoming_data.Count < frame_length)
+                    return;
+
+                byte[] frame = incoming_data.GetRange(0, frame_length).ToArray();
+                if (frame[2] != FRAME_REPLY || (byte)frame.Take(frame_length - 1).Sum(value => value) != frame[frame_length - 1] || frame[1] >= Response_info.Count)
+                {
+                    incoming_data.RemoveAt(0);
+                    continue;
+                }
+                incoming_data.RemoveRange(0, frame_length);
+                try
+                {
+                    Analyze_incoming_packet(frame);
+                }
+                catch (Exception ex)
+                {
+                    Manager.Catch_exception(ex, nameof(Analyze_incoming_packet));
+                }
+            }
+        }
+
+        void Analyze_incoming_packet(byte[] incoming_packet)
+        {
+            int message_id = incoming_packet[1];
+            string message_name = Manager.Get_robot_api_message_id(message_id);
+            ApiParameterType[] api_parameters = Response_info[message_id].api_parameters;
+
+            switch (message_name)
+            {
+                case "bit":
+                    Analyze_incoming_bit_message(incoming_packet);
+                    break;
+                case "eeprom_string_get":
+                    Analyze_incoming_eeprom_string_get_message(incoming_packet);
+                    Manager.Api_params_returned.Set();
+                    break;
+                default:
+                    for (int index = 0; FRAME_HEADER_LENGTH + index * 4 + 4 < incoming_packet.Length && index < api_parameters.Length; index++)
+                        api_parameters[index].parameter = BitConverter.ToInt32(incoming_packet, FRAME_HEADER_LENGTH + index * 4);
+                    break;
+            }
+
+            switch (message_name)
+            {
+                case "configuration":
+                    Manager.Robot_info.Software_release_id = (int)api_parameters[1].parameter;
+                    Manager.Robot_info.Software_test_id = (int)api_parameters[2].parameter;
+                    Manager.Robot_info.Api_version = (int)api_parameters[3].parameter;
+                    Manager.Robot_info.Mainboard_version = (int)api_parameters[4].parameter;
+                    break;
+                case "eeprom_param_get":
+                    Requested_eeprom_param_value = api_parameters[1].parameter;
+                    Eeprom_params_received.Set();
+                    break;
+                case "eeprom_params_get":
+                case "eeprom_default_params_get":
+                    Eeprom_params_received.Set();
+                    break;
+                case "telemetry":
+                case "analog_data":
+                case "miscellaneous":
+                    Manager.Api_params_returned.Set();
+                    break;
+            }
+            reply_received[message_id].Set();
+        }
+
+        public virtual void Analyze_incoming_bit_message(byte[] incoming_packet)
+        {
+        }
+
+        /// <summary>
+        /// Store the received string at its string id
+        /// </summary>
+        public virtual void Analyze_incoming_eeprom_string_get_message(byte[] incoming_packet)
+        {
+            Received_string_id = BitConverter.ToInt32(incoming_packet, FRAME_HEADER_LENGTH);
+            Response_info[Manager.Get_robot_api_message_id("eeprom_string_get")].api_parameters[Received_string_id].parameter_string =
+                Encoding.ASCII.GetString(incoming_packet, FRAME_HEADER_LENGTH + 4, incoming_packet.Length - FRAME_HEADER_LENGTH - 5);
+        }
+        #endregion
+    }
+
+    /// <summary> Lawn options of the robot </summary>
+    public class LawnOptionsInfo
+    {
+    }
+
+    /// <summary> Alternative lawn options of the robot </summary>
+    public class LawnOptionsAlternativeInfo
+    {
+    }
+}

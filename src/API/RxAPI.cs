@@ -1,0 +1,57 @@
+using static GlobalVariables;
+
+namespace Server.API
+{
+    /// <summary>
+    /// Messages, parameters and values of the Rx robot
+    /// </summary>
+    public partial class RxAPI : RobotAPI
+    {
+        public RxAPI(ConnectionType connection_type) : base(connection_type)
+        {
+        }
+
+        public enum ApiMessageId
+        {
+            configuration = 0, dummy = 1, telemetry = 2, analog_data = 3, eeprom_param_get = 4, eeprom_param_set = 5,
+            eeprom_params_get = 6, eeprom_default_params_get = 7, miscellaneous = 8, eeprom_string_get = 9, eeprom_string_set = 10,
+            bit = 11, debug_misc_bitmap_set = 12, debug_misc_bitmap_get = 13, connector_keep_alive = 14, reset_sleep_counter = 15,
+            date_time_set = 16, fake_button_press = 17, mow_motors = 18, drive_motors = 19, factory_default = 20, reset = 21,
+            final_test_enable = 22, automatic_operation = 23
+        }
+
+        public enum EepromParameterId
+        {
+            API_EEPROM_PARAM_ID_SOFTWARE_VERSION = 0, API_EEPROM_PARAM_ID_DEBUG_MISC_BITMAP = 1, API_EEPROM_PARAM_ID_BLADE_HEIGHT = 2,
+            API_EEPROM_PARAM_ID_MAX_SPEED = 3, API_EEPROM_PARAM_ID_RAIN_DELAY = 4, API_EEPROM_PARAM_ID_ROBOT_MODEL_ID = 5
+        }
+
+        public enum EepromStringId
+        {
+            API_EEPROM_STRING_ID_MAINBOARD_VERSION_NAME = 0, API_EEPROM_STRING_ID_ROBOT_SERIAL_NUMBER = 1,
+            API_EEPROM_STRING_ID_MAINBOARD_SERIAL_NUMBER = 2, API_EEPROM_STRING_ID_ROBOT_NAME = 3
+        }
+
+        public enum MiscellaneousType { eeprom_param_id_number = 0, bluetooth_mainboard_serial_number = 1, bluetooth_device_name = 2 }
+
+        /// <summary> Indexes of the miscellaneous reply </summary>
+        public enum MiscellaneousEepromParameterId { eeprom_param_number = 0, eeprom_string_number = 1 }
+
+        public enum RobotButtonsIndex { button_stop = 2 }
+
+        /// <summary> Values are the test ids of the bit tests table </summary>
+        public enum BitNormalNumber { bit_drive_motors = 1, bit_mow_motor = 2 }
+
+        /// <summary> Indexes of the telemetry reply </summary>
+        public enum TelemetryId
+        {
+            battery_voltage = 0, drive_left_pwm = 1, drive_right_pwm = 2, drive_left_direction = 3, robot_model = 4, software_version_test_id = 5,
+            drive_right_direction = 6, mow_left_pwm = 7, mow_right_pwm = 8, mow_left_direction = 9, mow_right_direction = 10, mow_time = 11,
+            robot_date = 12, robot_time = 13, last_button = 14, automatic_operation = 15, final_test_enable = 16, sleep_counter = 17,
+            keep_alive_count = 18
+        }
+
+        /// <summary> Indexes of the analog data reply </summary>
+        public enum AnalogDataId { battery_current = 0, drive_left_current = 1, drive_right_current = 2, mow_current = 3, temperature = 4 }
+    }
+}
