@@ -325,7 +325,8 @@ def main():
     strings = {0: f"MB-{args.type}-A", 1: args.robot_serial or f"{args.type}-000123",
                2: args.mainboard_serial or "MB-000777", 3: "Garden"}
     robot = Robot(args.type, cfg, {k: s.encode("ascii") for k, s in strings.items()})
-    signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))
+    for sig in (signal.SIGTERM, signal.SIGINT):  # explicit: a background job may inherit SIGINT ignored
+        signal.signal(sig, lambda *_: sys.exit(0))
     link = Link(args.device)
     print(f"robot stand-in: type {args.type} on {args.device}", file=sys.stderr, flush=True)
     try:
@@ -337,8 +338,6 @@ def main():
                 robot.reboot_pending = False
                 robot.boot()
                 link.go_deaf(REBOOT_SECONDS)
-    except KeyboardInterrupt:
-        pass
     finally:
         link.close()
 
