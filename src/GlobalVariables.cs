@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 /// <summary>
 /// Tables loaded from the sql server, robot settings and the shared types of the server
@@ -61,6 +62,13 @@ public static class GlobalVariables
     public class ResponseInfoType
     {
         public ApiParameterType[] api_parameters;
+
+        /// <summary> The parameters up to the last one received </summary>
+        public override string ToString()
+        {
+            int count = System.Array.FindLastIndex(api_parameters, item => item.parameter != 0 || item.parameter_string != null) + 1;
+            return "(" + string.Join(" ", api_parameters.Take(count).Select(item => item.parameter_string ?? item.parameter.ToString())) + ")";
+        }
     }
 
     public class EepromParamValueType

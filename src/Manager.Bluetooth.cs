@@ -98,8 +98,9 @@ namespace Server
                 req.Credentials = new System.Net.NetworkCredential(user_name, pass);
                 req.Method = "HEAD";
                 System.Net.HttpWebResponse res = req.GetResponse() as System.Net.HttpWebResponse;
+                System.Net.HttpStatusCode status_code = res.StatusCode;
                 res.Close();
-                return (res.StatusCode == System.Net.HttpStatusCode.OK);
+                return (status_code == System.Net.HttpStatusCode.OK);
             }
             catch (System.Net.Sockets.SocketException) { return false; }
             catch (Exception) { return false; }

@@ -39,8 +39,8 @@ namespace Server
 
             while (!success && max_retries > 0)
             {
-                Robot_api.Robot_get_eeprom_param(param_index);
                 Robot_api.Eeprom_params_received.Reset();
+                Robot_api.Robot_get_eeprom_param(param_index);
 
                 if (Robot_api.Eeprom_params_received.WaitOne(TIME_FOR_ROBOT_RESPONSE))
                 {

@@ -15,7 +15,7 @@ namespace Server.Communication_Types
         const int READ_TIMEOUT = 100;
 
         readonly SerialPort serial_port = new SerialPort { BaudRate = BAUD_RATE, ReadTimeout = READ_TIMEOUT };
-        Thread reader_thread;
+        int open_count;
 
         /// <summary> Port to open, can be changed while the port is closed </summary>
         public string Port_name
@@ -68,11 +68,8 @@ namespace Server.Communication_Types
                     Thread.Sleep(READ_TIMEOUT);
                 }
             }
-            if (reader_thread == null || !reader_thread.IsAlive)
-            {
-                reader_thread = new Thread(Read_incoming_data) { IsBackground = true, Name = "Serial port reader" };
-                reader_thread.Start();
-            }
+            int reader_number = Interlocked.Increment(ref open_count);
+            new Thread(() => Read_incoming_data(reader_number)) { IsBackground = true, Name = "Serial port reader" }.Start();
             return true;
         }
 
@@ -107,10 +104,11 @@ namespace Server.Communication_Types
             }
         }
 
-        void Read_incoming_data()
+        /// <summary> Reads until the port is closed or opened again by a newer reader </summary>
+        void Read_incoming_data(int reader_number)
         {
             byte[] buffer = new byte[1024];
-            while (serial_port.IsOpen)
+            while (serial_port.IsOpen && reader_number == open_count)
             {
                 try
                 {
@@ -123,7 +121,8 @@ namespace Server.Communication_Types
                 catch (Exception)
                 {
                     // The port is gone: close it so that the next search opens it again
-                    Close();
+                    if (reader_number == open_count)
+                        Close();
                 }
             }
         }

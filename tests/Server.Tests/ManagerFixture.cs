@@ -32,6 +32,11 @@ namespace Server.Tests
 
         public ManagerFixture()
         {
+            Start("http", "/usr/bin/python3", "-m http.server 80 --directory stubs/fileserver");
+            Start("ftp", "/usr/bin/python3", "-m pyftpdlib -p 2120 -u <REMOTE_SERVER_USER> -P <REMOTE_SERVER_PASSWORD> -d stubs/fileserver/rt");
+            Start("sql", "/usr/bin/python3", "stubs/SqlServer/tds_server.py --quiet");
+            Start("erp", "/usr/bin/python3", "stubs/Erp/erp_server.py");
+            Thread.Sleep(1000);
             Manager.Add_new_device(DeviceType.Robot, ConnectionType.Serial_port);
             Publisher.Instance.Event_published += published_event =>
             {
@@ -39,6 +44,7 @@ namespace Server.Tests
                     events.Add(published_event);
             };
             Manager.Client_up();
+            Wait_for<ServerConnectionEvent>(item => item.Health_check != null, 60000);
         }
 
         static string Find_repository_root()
@@ -76,7 +82,10 @@ namespace Server.Tests
         public void Start(string name, string file_name, string arguments)
         {
             Stop(name);
-            processes[name] = Process.Start(new ProcessStartInfo(file_name, arguments) { WorkingDirectory = Repository_root });
+            Process process = Process.Start(new ProcessStartInfo(file_name, arguments) { WorkingDirectory = Repository_root, RedirectStandardOutput = true, RedirectStandardError = true });
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            processes[name] = process;
         }
 
         public void Stop(string name)
@@ -108,6 +117,7 @@ namespace Server.Tests
                 Clear_events();
                 Manager.Find_robot(true, ROBOT_PORT);
                 Wait_for<ConnectedRobotChangeEvent>(item => item.Robot_type == expected, 20000);
+                Wait_for<EepromStringResponseEvent>();
             }
             Wait_for_settings();
         }
@@ -115,9 +125,19 @@ namespace Server.Tests
         /// <summary> The background task reads the robot settings once a robot is found </summary>
         static void Wait_for_settings()
         {
+            Wait_until(() => !Manager.Robot_get_setting_enable, 20000);
+        }
+
+        public static bool Wait_until(Func<bool> condition, int timeout = 10000)
+        {
             Stopwatch stopwatch = Stopwatch.StartNew();
-            while (Manager.Robot_get_setting_enable && stopwatch.ElapsedMilliseconds < 10000)
-                Thread.Sleep(50);
+            while (!condition())
+            {
+                if (stopwatch.ElapsedMilliseconds > timeout)
+                    return false;
+                Thread.Sleep(20);
+            }
+            return true;
         }
 
         public void Dispose()
