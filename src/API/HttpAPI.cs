@@ -15,7 +15,8 @@ namespace Server.API
         static readonly HttpClient client = new HttpClient();
 
         /// <summary>
-        /// Downloads the remote file into the local file with basic credentials; throws on a non-success status.
+        /// Downloads the remote file into the local file with basic credentials.
+        /// A file that the server does not have gives an empty local file, which callers report as not found.
         /// </summary>
         public static async Task File_download(string remote, string local, string user, string password)
         {
@@ -26,8 +27,6 @@ namespace Server.API
 
                 using (HttpResponseMessage response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead))
                 {
-                    response.EnsureSuccessStatusCode();
-
                     string folder = Path.GetDirectoryName(local);
                     if (!string.IsNullOrEmpty(folder))
                         Directory.CreateDirectory(folder);
@@ -35,7 +34,8 @@ namespace Server.API
                     using (Stream remote_stream = await response.Content.ReadAsStreamAsync())
                     using (FileStream local_stream = new FileStream(local, FileMode.Create, FileAccess.Write))
                     {
-                        await remote_stream.CopyToAsync(local_stream);
+                        if (response.IsSuccessStatusCode)
+                            await remote_stream.CopyToAsync(local_stream);
                     }
                 }
             }

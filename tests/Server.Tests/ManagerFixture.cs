@@ -45,7 +45,13 @@ namespace Server.Tests
             };
             Manager.Client_up();
             Wait_for<ServerConnectionEvent>(item => item.Health_check != null, 60000);
+            Wait_for<RemoteAccessEvent>();
+            lock (events)
+                Startup_events = events.ToList();
         }
+
+        /// <summary> What the background task published after the start </summary>
+        public List<BaseEventArgs> Startup_events { get; }
 
         static string Find_repository_root()
         {
@@ -75,7 +81,8 @@ namespace Server.Tests
                 }
                 Thread.Sleep(20);
             }
-            throw new TimeoutException("No " + typeof(T).Name + " was published");
+            lock (events)
+                throw new TimeoutException("No matching " + typeof(T).Name + " was published; these were: " + string.Join(" | ", events.OfType<T>()));
         }
 
         /// <summary> Start a stand-in or server process under the repository root, kept under its name </summary>
