@@ -573,6 +573,7 @@ namespace Server
                 else
                 {
                     Devices[0].Connection_type = ConnectionType.Serial_port;
+                    Robot_api.Set_Connection_Type(Devices[0].Connection_type);
                     Publish(new RemoteAccessEvent(false,
                         station_name,
                         Server.Properties.Settings.Default.Remote_access_session_id,

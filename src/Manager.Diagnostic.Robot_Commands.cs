@@ -641,7 +641,7 @@ namespace Server
         {
             // STEP 0 - CHECK IF THERE IS UPDATE 
             SoftwareUpdatesEvent software_updates_event = Get_Software_Update_Event();
-            if (software_updates_event.Check_Fail)
+            if (software_updates_event.Check_Fail && Robot_info.Is_connected)
             {
                 Publish(new MainboardReplecementEvent(software_updates_event.Error_message, true, false));
             }

@@ -103,6 +103,8 @@ namespace Server.API
             Connection_type = connection_type;
             if (connection_type == ConnectionType.Serial_port && !(Robot_communication_device is SerialPortDevice))
                 Robot_communication_device = new SerialPortDevice();
+            else if (connection_type == ConnectionType.Http_client && !(Robot_communication_device is HttpClientDevice))
+                Robot_communication_device = new HttpClientDevice();
         }
 
         /// <summary>
@@ -117,17 +119,25 @@ namespace Server.API
                 serial_port.Port_name = com_port;
                 serial_port.Open(3, false);
             }
-            return Robot_get_configuration(true, Manager.SHORT_TIME_FOR_ROBOT_RESPONSE);
+            int wait_time = Robot_communication_device is HttpClientDevice http_device ? http_device.Configuration_wait_time : Manager.SHORT_TIME_FOR_ROBOT_RESPONSE;
+            return Robot_get_configuration(true, wait_time);
         }
 
+        /// <summary>
+        /// Wait for the reply to a bluetooth miscellaneous request that says the robot's bluetooth link is up
+        /// </summary>
         public bool Wait_for_ble_connection(int timeout)
         {
-            throw new NotImplementedException();
+            int message_id = Manager.Get_robot_api_message_id("miscellaneous");
+            return reply_received[message_id].WaitOne(timeout) && Response_info[message_id].api_parameters[0].parameter == 1;
         }
 
+        /// <summary>
+        /// The robot answers on its UART link
+        /// </summary>
         public bool Wait_for_uart_connection(int timeout)
         {
-            throw new NotImplementedException();
+            return Dummy(timeout);
         }
         #endregion
 

@@ -14,12 +14,12 @@ namespace Server.Communication_Types
         public abstract string Get_port_name();
         public abstract List<string> Get_ports_name();
         public abstract List<string> Get_available_port_names();
-        public abstract bool Open(int retries, bool new_session);
+        public abstract bool Open(int retries, bool open_session);
         public abstract bool Close();
         public abstract bool Is_open();
         public abstract bool Send(byte[] data);
 
-        public virtual void Update_port_parameters(string robot_serial, string station_name, int session_id, bool new_session)
+        public virtual void Update_port_parameters(string robot_serial, string station_name, int session_id, bool resume_session)
         {
         }
     }

@@ -55,7 +55,7 @@ namespace Server.Communication_Types
         }
 
         /// <summary> Open the port, the last failure is thrown </summary>
-        public override bool Open(int retries, bool new_session)
+        public override bool Open(int retries, bool open_session)
         {
             for (int attempt = 1; !serial_port.IsOpen; attempt++)
             {

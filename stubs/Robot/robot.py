@@ -7,6 +7,11 @@ Run (socat makes the serial pair; the host opens /tmp/robot-host):
         [--robot-serial S] [--mainboard-serial S]
 SIGTERM or SIGINT ends it.
 
+Remote access relay (HTTP on 127.0.0.1:--relay-port, default 8091) to the same robot:
+    POST /open (form serial, station, session) -> session id; the serial must be the robot's
+    POST /send?session=ID (body: request frames); GET /pull?session=ID&wait=MS -> reply frames
+    POST /close?session=ID
+
 Frame (both directions):
     0x7E | id | 0 request, 1 reply | 0 | length N (16-bit LE) | payload (N) | checksum
     checksum = sum of all preceding bytes mod 256. Payload = 32-bit signed LE values
@@ -22,7 +27,7 @@ Messages (id name: request -> reply):
     5  eeprom_param_set       (id, value)               -> (id, stored value)
     6  eeprom_params_get      (first, last)             -> (count, values of existing ids)
     7  eeprom_default_params_get  (first, last)         -> (count, default values)
-    8  miscellaneous          (type, ...)               -> type 0: (max param id, max string id); 1, 2: (type)
+    8  miscellaneous          (type, ...)               -> type 0: (max param id, max string id); 1, 2: (bluetooth up 0/1)
     9  eeprom_string_get      (id)                      -> (id, ASCII bytes)
     10 eeprom_string_set      (id, ASCII bytes)         -> (id)
     12 debug_misc_bitmap_set  (bitmap, second)          -> (bitmap)   stored in parameter 1
@@ -33,14 +38,17 @@ Messages (id name: request -> reply):
     17 fake_button_press      (index)                   -> ()
     18 mow_motors             (time, lpwm, rpwm, ldir, rdir) -> ()
     19 drive_motors           (ldir, rdir, lpwm, rpwm)  -> ()
-    20 factory_default        (type)                    -> ()   type 0 restores all parameters
-    21 reset                  ()                        -> ()   then deaf for 300 ms
+    20 factory_default        (type)                    -> ()   type 0 restores the parameters but 0 (and RX 5)
+    21 reset                  ()                        -> ()   then deaf for 300 ms; bluetooth up 0.5 s after boot
     22 final_test_enable      ()                        -> ()
     23 automatic_operation    (values...)               -> ()
     11 and 24+ are reserved: no reply.
 """
 import argparse
 import datetime
+import http.server
+import threading
+import urllib.parse
 import os
 import select
 import signal
@@ -84,6 +92,30 @@ def frame(msg_id, direction, payload):
     return head + bytes([sum(head) & 0xFF])
 
 
+def split_frames(buf):
+    """Take every whole frame out of buf (a bytearray), resyncing on junk: yield (id, direction, payload)."""
+    while True:
+        start = buf.find(START)
+        if start < 0:
+            buf.clear()
+            return
+        del buf[:start]
+        if len(buf) < 6:
+            return
+        length = buf[4] | buf[5] << 8
+        if length > MAX_PAYLOAD:
+            del buf[0]  # cannot be a real frame: look for the next start byte
+            continue
+        if len(buf) < 7 + length:
+            return
+        if sum(buf[:6 + length]) & 0xFF != buf[6 + length]:
+            del buf[0]
+            continue
+        msg_id, direction, payload = buf[1], buf[2], bytes(buf[6:6 + length])
+        del buf[:7 + length]
+        yield msg_id, direction, payload
+
+
 class Robot:
     def __init__(self, kind, cfg, strings):
         self.kind, self.cfg = kind, cfg
@@ -114,7 +146,7 @@ class Robot:
         self.mow = dict(left_pwm=0, right_pwm=0, left_direction=0, right_direction=0)
         self.automatic = 0
         self.final_test = 0
-        self.sleep_start = time.monotonic()
+        self.sleep_start = self.boot_time = time.monotonic()
 
     def handle(self, msg_id, payload):
         """Return the reply payload, or None when the robot stays silent."""
@@ -180,8 +212,8 @@ class Robot:
     def miscellaneous(self, v, raw):
         if v[0] == 0:  # eeprom_param_id_number
             return [max(self.params), max(self.strings)]
-        if v[0] in (1, 2):  # bluetooth mainboard serial number / device name: not modelled yet
-            return [v[0]]
+        if v[0] in (1, 2):  # bluetooth mainboard serial number / device name: is the bluetooth link up
+            return [1 if time.monotonic() - self.boot_time >= 0.5 else 0]
         return None
 
     def string_get(self, v, raw):
@@ -230,8 +262,9 @@ class Robot:
         return []
 
     def factory_default(self, v, raw):
-        if v[0] == 0:  # mainboard
-            self.params = dict(self.defaults)
+        if v[0] == 0:  # mainboard: the identity (software version, RX model id) stays
+            kept = (0, 5) if self.kind == "RX" else (0,)
+            self.params = {i: self.params[i] if i in kept else value for i, value in self.defaults.items()}
         return []
 
     def reset(self, v, raw):
@@ -269,26 +302,7 @@ class Link:
         """Yield (id, payload) of every valid request frame, forever."""
         while True:
             self.buf += self.read_some(0.5)
-            while True:
-                start = self.buf.find(START)
-                if start < 0:
-                    self.buf.clear()
-                    break
-                del self.buf[:start]
-                if len(self.buf) < 6:
-                    break
-                length = self.buf[4] | self.buf[5] << 8
-                if length > MAX_PAYLOAD:
-                    del self.buf[0]  # cannot be a real frame: look for the next start byte
-                    continue
-                if len(self.buf) < 7 + length:
-                    break
-                if sum(self.buf[:6 + length]) & 0xFF != self.buf[6 + length]:
-                    del self.buf[0]
-                    continue
-                msg_id, direction = self.buf[1], self.buf[2]
-                payload = bytes(self.buf[6:6 + length])
-                del self.buf[:7 + length]
+            for msg_id, direction, payload in split_frames(self.buf):
                 if direction == 0:
                     yield msg_id, payload
 
@@ -305,6 +319,79 @@ class Link:
         self.buf.clear()
 
 
+class Relay(http.server.ThreadingHTTPServer):
+    """Remote access relay: sessions of a station with the robot, frames in, replies pulled."""
+
+    def __init__(self, port, robot, lock):
+        self.robot, self.lock = robot, lock
+        self.sessions = {}  # session id -> bytearray of replies not pulled yet
+        self.deaf_until = 0.0
+        self.new_data = threading.Condition()
+        super().__init__(("127.0.0.1", port), RelayHandler)
+
+    def serve(self, session, data):
+        for msg_id, direction, payload in split_frames(bytearray(data)):
+            if direction != 0 or time.monotonic() < self.deaf_until:
+                continue
+            with self.lock:
+                reply = self.robot.handle(msg_id, payload)
+                if self.robot.reboot_pending:
+                    self.robot.reboot_pending = False
+                    self.robot.boot()
+                    self.deaf_until = time.monotonic() + REBOOT_SECONDS
+            if reply is not None:
+                with self.new_data:
+                    session += frame(msg_id, 1, reply)
+                    self.new_data.notify_all()
+
+
+class RelayHandler(http.server.BaseHTTPRequestHandler):
+    def answer(self, status, body=b""):
+        self.send_response(status)
+        self.send_header("Content-Length", str(len(body)))
+        self.end_headers()
+        self.wfile.write(body)
+
+    def do_POST(self):
+        self.route(self.rfile.read(int(self.headers.get("Content-Length", 0))))
+
+    def do_GET(self):
+        self.route(b"")
+
+    def route(self, body):
+        url = urllib.parse.urlparse(self.path)
+        query = {k: v[-1] for k, v in urllib.parse.parse_qs(url.query).items()}
+        relay, name = self.server, url.path.strip("/")
+        if name == "open":
+            form = {k: v[-1] for k, v in urllib.parse.parse_qs(body.decode()).items()}
+            if form.get("serial", "").encode() != relay.robot.strings[1]:
+                return self.answer(404, b"robot not found")
+            session_id = int(form.get("session", "0") or 0)
+            if session_id not in relay.sessions:
+                session_id = max(relay.sessions, default=1000) + 1
+                relay.sessions[session_id] = bytearray()
+            return self.answer(200, str(session_id).encode())
+        session = relay.sessions.get(int(query.get("session", "0") or 0))
+        if session is None:
+            return self.answer(404, b"unknown session")
+        if name == "send":
+            relay.serve(session, body)
+            return self.answer(200)
+        if name == "pull":
+            with relay.new_data:
+                relay.new_data.wait_for(lambda: session, int(query.get("wait", "0")) / 1000)
+                data = bytes(session)
+                session.clear()
+            return self.answer(200, data)
+        if name == "close":
+            relay.sessions.pop(int(query["session"]))
+            return self.answer(200)
+        self.answer(404)
+
+    def log_message(self, *args):
+        pass
+
+
 def parse_args():
     p = argparse.ArgumentParser(description="Simulated robot on a serial link.")
     p.add_argument("--type", required=True, choices=sorted(TYPES))
@@ -313,6 +400,7 @@ def parse_args():
         p.add_argument("--" + name, type=int)
     p.add_argument("--robot-serial")
     p.add_argument("--mainboard-serial")
+    p.add_argument("--relay-port", type=int, default=8091)
     return p.parse_args()
 
 
@@ -327,15 +415,19 @@ def main():
     robot = Robot(args.type, cfg, {k: s.encode("ascii") for k, s in strings.items()})
     for sig in (signal.SIGTERM, signal.SIGINT):  # explicit: a background job may inherit SIGINT ignored
         signal.signal(sig, lambda *_: sys.exit(0))
+    lock = threading.Lock()
+    relay = Relay(args.relay_port, robot, lock)
+    threading.Thread(target=relay.serve_forever, daemon=True).start()
     link = Link(args.device)
     print(f"robot stand-in: type {args.type} on {args.device}", file=sys.stderr, flush=True)
     try:
         for msg_id, payload in link.frames():
-            reply = robot.handle(msg_id, payload)
+            with lock:
+                reply = robot.handle(msg_id, payload)
+                rebooting, robot.reboot_pending = robot.reboot_pending, False
             if reply is not None:
                 link.send(msg_id, reply)
-            if robot.reboot_pending:
-                robot.reboot_pending = False
+            if rebooting:
                 robot.boot()
                 link.go_deaf(REBOOT_SECONDS)
     finally:

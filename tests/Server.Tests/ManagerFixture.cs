@@ -119,13 +119,10 @@ namespace Server.Tests
             Start("robot", "/usr/bin/python3", "stubs/Robot/robot.py --type " + robot_type + " " + extra_arguments);
             Robot_type = extra_arguments == "" ? robot_type : null;
             RobotType expected = Enum.Parse<RobotType>(robot_type + "_robot");
-            if (Manager.Robot_info.Robot_type != expected || !Manager.Robot_info.Is_connected)
-            {
-                Clear_events();
-                Manager.Find_robot(true, ROBOT_PORT);
-                Wait_for<ConnectedRobotChangeEvent>(item => item.Robot_type == expected, 20000);
-                Wait_for<EepromStringResponseEvent>();
-            }
+            Clear_events();
+            Manager.Find_robot(true, ROBOT_PORT);
+            Wait_for<ConnectedRobotChangeEvent>(item => item.Robot_type == expected, 20000);
+            Wait_for<EepromStringResponseEvent>();
             Wait_for_settings();
         }
 
