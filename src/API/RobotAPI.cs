@@ -280,47 +280,84 @@ namespace Server.API
         #endregion
 
         #region Logs and lawn options
+        /// <summary>
+        /// Send a request and wait for its reply
+        /// </summary>
+        /// <returns>The reply values, null if no reply came in time</returns>
+        int[] Get_reply_values(string message_name, IEnumerable<int> values = null)
+        {
+            if (!Send_message(message_name, values, true, Manager.SHORT_TIME_FOR_ROBOT_RESPONSE))
+                return null;
+            return Response_info[Manager.Get_robot_api_message_id(message_name)].api_parameters.Select(item => (int)item.parameter).ToArray();
+        }
+
+        /// <summary>
+        /// Read a table whose reply is the rows count, then the values of each row
+        /// </summary>
+        /// <returns>The rows, null if no reply came in time</returns>
+        List<T> Get_rows<T>(string message_name, int row_length, Func<int[], T> new_row)
+        {
+            int[] values = Get_reply_values(message_name);
+            if (values == null)
+                return null;
+            int rows_count = Math.Min(values[0], (values.Length - 1) / row_length);
+            return Enumerable.Range(0, rows_count).Select(row => new_row(values.Skip(1 + row * row_length).Take(row_length).ToArray())).ToList();
+        }
+
+        /// <summary>
+        /// Send values to store and wait for the stored values
+        /// </summary>
+        /// <returns>true if the robot stored the values sent</returns>
+        bool Set_values(string message_name, int[] values)
+        {
+            return Get_reply_values(message_name, values)?.Take(values.Length).SequenceEqual(values) == true;
+        }
+
         public void Erase_operation_log()
         {
+            Send_message("operation_log_erase", null, true, Manager.SHORT_TIME_FOR_ROBOT_RESPONSE);
         }
 
         public void Erase_battery_run_time_log()
         {
+            Send_message("battery_run_time_log_erase", null, true, Manager.SHORT_TIME_FOR_ROBOT_RESPONSE);
         }
 
-        public object Get_operation_events_log_table()
+        public List<OperationEventRow> Get_operation_events_log_table()
         {
-            throw new NotImplementedException();
+            return Get_rows("operation_log_get", 3, row => new OperationEventRow(row[0], row[1], row[2]));
         }
 
-        public object Get_battery_run_time_log_table()
+        public List<BatteryRunTimeRow> Get_battery_run_time_log_table()
         {
-            throw new NotImplementedException();
+            return Get_rows("battery_run_time_log_get", 3, row => new BatteryRunTimeRow(row[0], row[1], row[2]));
         }
 
-        public object Get_lawn_options_table()
+        public List<LawnOptionRow> Get_lawn_options_table()
         {
-            throw new NotImplementedException();
+            return Get_rows("lawn_options_get", 2, row => new LawnOptionRow(row[0], row[1]));
         }
 
         public LawnOptionsInfo Get_lawn_options_info()
         {
-            throw new NotImplementedException();
+            int[] values = Get_reply_values("lawn_options_info_get");
+            return values == null ? null : new LawnOptionsInfo(values[0], values[1], values[2], values[3]);
         }
 
         public LawnOptionsAlternativeInfo Get_lawn_options_alternative_info()
         {
-            throw new NotImplementedException();
+            int[] values = Get_reply_values("lawn_options_alternative_info_get");
+            return values == null ? null : new LawnOptionsAlternativeInfo(values[0], values[1], values[2]);
         }
 
         public bool Send_lawn_options_info(LawnOptionsInfo lawn_options_info)
         {
-            throw new NotImplementedException();
+            return Set_values("lawn_options_info_set", new[] { lawn_options_info.Lawn_area, lawn_options_info.Mowing_height, lawn_options_info.Edge_cut, lawn_options_info.Working_days });
         }
 
         public bool Send_lawn_options_info(LawnOptionsAlternativeInfo lawn_options_alternative_info)
         {
-            throw new NotImplementedException();
+            return Set_values("lawn_options_alternative_info_set", new[] { lawn_options_alternative_info.Enabled, lawn_options_alternative_info.Mowing_height, lawn_options_alternative_info.Working_days });
         }
         #endregion
 
@@ -421,13 +458,18 @@ namespace Server.API
         #endregion
     }
 
-    /// <summary> Lawn options of the robot </summary>
-    public class LawnOptionsInfo
-    {
-    }
+    /// <summary> Lawn options of the robot: area in square meters, mowing height in mm, edge cut 0/1, working days bitmap (bit 0 = Sunday) </summary>
+    public record LawnOptionsInfo(int Lawn_area, int Mowing_height, int Edge_cut, int Working_days);
 
-    /// <summary> Alternative lawn options of the robot </summary>
-    public class LawnOptionsAlternativeInfo
-    {
-    }
+    /// <summary> Alternative lawn options of the robot, used on its working days when enabled (0/1) </summary>
+    public record LawnOptionsAlternativeInfo(int Enabled, int Mowing_height, int Working_days);
+
+    /// <summary> One row of the lawn options table: the options of the info, then of the alternative info, in their order </summary>
+    public record LawnOptionRow(int Option_id, int Value);
+
+    /// <summary> One row of the operation events log: Unix time, event code, value </summary>
+    public record OperationEventRow(int Time, int Event_code, int Value);
+
+    /// <summary> One row of the battery run-time log: Unix time, run time in minutes, charge cycles </summary>
+    public record BatteryRunTimeRow(int Time, int Run_time, int Charge_cycles);
 }

@@ -22,7 +22,10 @@ namespace Server.API
             eeprom_params_get = 6, eeprom_default_params_get = 7, miscellaneous = 8, eeprom_string_get = 9, eeprom_string_set = 10,
             bit = 11, debug_misc_bitmap_set = 12, debug_misc_bitmap_get = 13, connector_keep_alive = 14, reset_sleep_counter = 15,
             date_time_set = 16, fake_button_press = 17, mow_motors = 18, drive_motors = 19, factory_default = 20, reset = 21,
-            final_test_enable = 22, automatic_operation = 23
+            final_test_enable = 22, automatic_operation = 23,
+            operation_log_get = 24, battery_run_time_log_get = 25, operation_log_erase = 26, battery_run_time_log_erase = 27,
+            lawn_options_get = 28, lawn_options_info_get = 29, lawn_options_info_set = 30, lawn_options_alternative_info_get = 31,
+            lawn_options_alternative_info_set = 32
         }
 
         public enum EepromParameterId

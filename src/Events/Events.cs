@@ -1,4 +1,5 @@
 using static GlobalVariables;
+using Server.API;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -56,8 +57,8 @@ namespace Server.Events
     public record BurningResponseEvent(bool Success, string Message = null) : BaseEventArgs;
     public record MainboardReplecementEvent(string Message, bool Check_fail, bool Have_update) : BaseEventArgs;
     public record RobotResponseEvent : BaseEventArgs;
-    public record OperationLogResponseEvent(object Operation_events_log, object Battery_run_time_log) : BaseEventArgs;
-    public record LawnOptionsResponseEvent(object Lawn_options_table, object Lawn_options_info, object Lawn_options_alternative_info) : BaseEventArgs;
+    public record OperationLogResponseEvent(List<OperationEventRow> Operation_events_log, List<BatteryRunTimeRow> Battery_run_time_log) : BaseEventArgs;
+    public record LawnOptionsResponseEvent(List<LawnOptionRow> Lawn_options_table, LawnOptionsInfo Lawn_options_info, LawnOptionsAlternativeInfo Lawn_options_alternative_info) : BaseEventArgs;
     public record BitTestInputsEvent(List<string> Param_names, List<string> Param_values) : BaseEventArgs;
     public record SoftwareUpdatesEvent(bool Check_Fail, bool Have_update, string Error_message, string Version) : BaseEventArgs;
     public record UserMessageEvent(string Header, string Message, string Image_path) : BaseEventArgs;
