@@ -37,7 +37,16 @@ Messages (id name: request -> reply):
     21 reset                  ()                        -> ()   then deaf for 300 ms
     22 final_test_enable      ()                        -> ()
     23 automatic_operation    (values...)               -> ()
-    11 and 24+ are reserved: no reply.
+    24 operation_log_get      ()                        -> (count, count x (time, event code, value))
+    25 battery_run_time_log_get  ()                     -> (count, count x (time, run minutes, charge cycles))
+    26 operation_log_erase    ()                        -> ()
+    27 battery_run_time_log_erase  ()                   -> ()
+    28 lawn_options_get       ()                        -> (count, count x (option id, value))  info, then alternative
+    29 lawn_options_info_get  ()                        -> (area, mowing height, edge cut, working days)
+    30 lawn_options_info_set  (area, height, edge, days) -> stored info
+    31 lawn_options_alternative_info_get  ()            -> (enabled, mowing height, working days)
+    32 lawn_options_alternative_info_set  (enabled, height, days) -> stored alternative info
+    11 and 33+ are reserved: no reply.
 """
 import argparse
 import datetime
@@ -96,6 +105,11 @@ class Robot:
         self.last_button = -1
         self.mow_time = 0
         self.reboot_pending = False
+        now = int(time.time())  # logs: time is Unix time; events 1 mowing start (height), 2 mowing end (minutes), 3 power on (release)
+        self.operation_log = [[now - 7200, 1, self.params[2]], [now - 3600, 2, 60], [now - 60, 3, cfg["release"]]]
+        self.battery_log = [[now - 93600, 95, 41], [now - 3600, 60, 42]]
+        self.lawn_info = [250, self.params[2], 1, 0b0111110]  # area m2, mowing height mm, edge cut, days (bit 0 Sunday)
+        self.lawn_alternative = [0, 35, 0b1000001]  # enabled, mowing height mm, days
         self.boot()
         # message id -> (handler, minimum number of request values)
         self.handlers = {
@@ -107,6 +121,9 @@ class Robot:
             16: (self.date_time_set, 6), 17: (self.button_press, 1), 18: (self.mow_motors, 5),
             19: (self.drive_motors, 4), 20: (self.factory_default, 1), 21: (self.reset, 0),
             22: (self.final_test_enable, 0), 23: (self.automatic_operation, 0),
+            24: (self.operation_log_get, 0), 25: (self.battery_log_get, 0), 26: (self.operation_log_erase, 0),
+            27: (self.battery_log_erase, 0), 28: (self.lawn_options_get, 0), 29: (self.lawn_info_get, 0),
+            30: (self.lawn_info_set, 4), 31: (self.lawn_alternative_get, 0), 32: (self.lawn_alternative_set, 3),
         }
 
     def boot(self):
@@ -245,6 +262,41 @@ class Robot:
     def automatic_operation(self, v, raw):
         self.automatic = v[0] if v else 0
         return []
+
+    @staticmethod
+    def _rows(rows):
+        return [len(rows)] + [value for row in rows for value in row]
+
+    def operation_log_get(self, v, raw):
+        return self._rows(self.operation_log)
+
+    def battery_log_get(self, v, raw):
+        return self._rows(self.battery_log)
+
+    def operation_log_erase(self, v, raw):
+        self.operation_log = []
+        return []
+
+    def battery_log_erase(self, v, raw):
+        self.battery_log = []
+        return []
+
+    def lawn_options_get(self, v, raw):
+        return self._rows(list(enumerate(self.lawn_info + self.lawn_alternative)))
+
+    def lawn_info_get(self, v, raw):
+        return list(self.lawn_info)
+
+    def lawn_info_set(self, v, raw):
+        self.lawn_info = v[:4]
+        return list(self.lawn_info)
+
+    def lawn_alternative_get(self, v, raw):
+        return list(self.lawn_alternative)
+
+    def lawn_alternative_set(self, v, raw):
+        self.lawn_alternative = v[:3]
+        return list(self.lawn_alternative)
 
 
 class Link:
