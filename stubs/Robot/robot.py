@@ -4,7 +4,7 @@ Run (socat makes the serial pair; the host opens /tmp/robot-host):
     socat pty,raw,echo=0,link=/tmp/robot-host pty,raw,echo=0,link=/tmp/robot-dev &
     /usr/bin/python3 stubs/Robot/robot.py --type RS|RC|RX [--device /tmp/robot-dev]
         [--release N] [--test N] [--api N] [--mainboard-version N] [--model N]
-        [--robot-serial S] [--mainboard-serial S]
+        [--robot-serial S] [--mainboard-serial S] [--configuration N]
 SIGTERM or SIGINT ends it.
 
 Frame (both directions):
@@ -25,6 +25,7 @@ Messages (id name: request -> reply):
     8  miscellaneous          (type, ...)               -> type 0: (max param id, max string id); 1, 2: (type)
     9  eeprom_string_get      (id)                      -> (id, ASCII bytes)
     10 eeprom_string_set      (id, ASCII bytes)         -> (id)
+    11 bit                    (test type, test id, duration, inputs...) -> 16-bit words, see BIT
     12 debug_misc_bitmap_set  (bitmap, second)          -> (bitmap)   stored in parameter 1
     13 debug_misc_bitmap_get  (v)                       -> (bitmap)
     14 connector_keep_alive   (v)                       -> ()
@@ -37,7 +38,21 @@ Messages (id name: request -> reply):
     21 reset                  ()                        -> ()   then deaf for 300 ms
     22 final_test_enable      ()                        -> ()
     23 automatic_operation    (values...)               -> ()
-    11 and 24+ are reserved: no reply.
+    24+ are reserved: no reply.
+
+BIT (message 11): the reply is 16-bit LE words. From configuration 3 on (--configuration,
+default 3): status, count N of the words that follow, number of inputs, errors high, errors
+low, warnings high, warnings low, the inputs, the outputs. Below 3: the status word alone.
+The first value after the test id is the test duration in seconds; the inputs are the values
+after it, echoed as received. Status = low word of the errors; an unknown test gets no reply.
+    1 drive motors (left speed, right speed in %) -> (left current, right current, wheel speed)
+      current = 10 x speed; wheel speed = mean of the speeds limited to parameter 3 (max speed).
+      errors: bit 0/1 left/right over current (speed > 100), bit 3 a speed out of 0..100.
+    2 mow motor (speed in rpm) -> (current = speed / 10, speed limited to 0..4000)
+      errors: bit 0 over current (current > 350), bit 1 stalled (speed <= 0),
+      bit 3 speed out of 1000..4000.
+    warnings (both): bit 0 a speed above the limit the robot keeps (parameter 3, 4000 rpm),
+    bit 1 duration out of 1..60 s.
 """
 import argparse
 import datetime
@@ -51,6 +66,8 @@ import time
 import tty
 
 START = 0x7E
+COUNTS_CONFIGURATION = 3  # from this configuration on the BIT reply carries counts and values
+MOW_MAX_SPEED = 4000
 MAX_PAYLOAD = 4096
 REBOOT_SECONDS = 0.3
 
@@ -102,7 +119,7 @@ class Robot:
             0: (self.configuration, 0), 1: (self.dummy, 0), 2: (self.telemetry, 0),
             3: (self.analog_data, 0), 4: (self.param_get, 1), 5: (self.param_set, 2),
             6: (self.params_get, 2), 7: (self.default_params_get, 2), 8: (self.miscellaneous, 1),
-            9: (self.string_get, 1), 10: (self.string_set, 1), 12: (self.bitmap_set, 1),
+            9: (self.string_get, 1), 10: (self.string_set, 1), 11: (self.bit, 2), 12: (self.bitmap_set, 1),
             13: (self.bitmap_get, 0), 14: (self.keep_alive, 0), 15: (self.reset_sleep_counter, 0),
             16: (self.date_time_set, 6), 17: (self.button_press, 1), 18: (self.mow_motors, 5),
             19: (self.drive_motors, 4), 20: (self.factory_default, 1), 21: (self.reset, 0),
@@ -192,6 +209,32 @@ class Robot:
             return None
         self.strings[v[0]] = bytes(raw[4:])
         return [v[0]]
+
+    def bit(self, v, raw):
+        test = {1: self.bit_drive_motors, 2: self.bit_mow_motor}.get(v[1])
+        if test is None:
+            return None
+        duration, inputs = (v[2], v[3:]) if len(v) > 2 else (0, [])
+        outputs, errors, warnings = test(inputs)
+        warnings |= (not 1 <= duration <= 60) << 1
+        words = [errors & 0xFFFF]
+        if self.cfg["configuration"] >= COUNTS_CONFIGURATION:
+            body = [len(inputs), errors >> 16, errors, warnings >> 16, warnings] + inputs + outputs
+            words += [len(body)] + body
+        return b"".join(struct.pack("<H", w & 0xFFFF) for w in words)
+
+    def bit_drive_motors(self, inputs):
+        speeds = (inputs + [0, 0])[:2]
+        limited = [max(0, min(s, self.params[3])) for s in speeds]
+        errors = (speeds[0] > 100) | (speeds[1] > 100) << 1 | any(not 0 <= s <= 100 for s in speeds) << 3
+        warnings = int(any(s > self.params[3] for s in speeds))
+        return [10 * abs(s) for s in speeds] + [sum(limited) // 2], errors, warnings
+
+    def bit_mow_motor(self, inputs):
+        speed = (inputs + [0])[0]
+        current = max(0, speed) // 10
+        errors = (current > 350) | (speed <= 0) << 1 | (not 1000 <= speed <= MOW_MAX_SPEED) << 3
+        return [current, max(0, min(speed, MOW_MAX_SPEED))], errors, int(speed > MOW_MAX_SPEED)
 
     def bitmap_set(self, v, raw):
         self.params[1] = v[0] & 0xFFFFFFFF
@@ -313,6 +356,7 @@ def parse_args():
         p.add_argument("--" + name, type=int)
     p.add_argument("--robot-serial")
     p.add_argument("--mainboard-serial")
+    p.add_argument("--configuration", type=int, default=COUNTS_CONFIGURATION)
     return p.parse_args()
 
 
@@ -322,6 +366,7 @@ def main():
     for key in ("release", "test", "api", "mainboard_version", "model"):
         if getattr(args, key) is not None:
             cfg[key] = getattr(args, key)
+    cfg["configuration"] = args.configuration
     strings = {0: f"MB-{args.type}-A", 1: args.robot_serial or f"{args.type}-000123",
                2: args.mainboard_serial or "MB-000777", 3: "Garden"}
     robot = Robot(args.type, cfg, {k: s.encode("ascii") for k, s in strings.items()})
