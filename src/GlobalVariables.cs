@@ -41,15 +41,39 @@ public static class GlobalVariables
 
     public enum ExtraFunctionType { type_final_test_enable }
 
+    /// <summary> Texts of a test command's two buttons; the Ok button passes the command, the other one fails it </summary>
     public enum DialogsUserButton { None, Ok, Cancel, Yes, No, Retry }
 
     public enum ProccesState { file_download, burn }
 
     public enum DealerDetails { logo_path }
 
-    public enum TestFunctions { }
+    /// <summary> What a test command does (Command Function Id of the test commands table) </summary>
+    public enum TestFunctions
+    {
+        /// <summary> Show User_message and Image_path and wait for the user's button (none when both button texts are None) </summary>
+        user_message = 0,
+        /// <summary> Send Api_message_id (bit: Api_test_type, Api_test_id), Parameters_to_change "index:value,...";
+        /// when Wait_for_result wait Delay ms for the reply, again Max_communication_retry times, and analyze its results </summary>
+        api_message = 1,
+        /// <summary> Wait Delay ms </summary>
+        delay = 2,
+        /// <summary> Run test Internal_test_id from its command Internal_command_id (0: from its first command) </summary>
+        internal_test = 3
+    }
 
-    public enum ResultAnalizeFunction { }
+    /// <summary> How a test result is checked (Analize Function of the test results table) </summary>
+    public enum ResultAnalizeFunction
+    {
+        /// <summary> The value at Result_index is within the expected range </summary>
+        value_in_range = 0,
+        /// <summary> The average of the samples is within the expected range </summary>
+        average_in_range = 1,
+        /// <summary> The number of samples within the expected range is within Required_value_min..Required_value_max </summary>
+        samples_in_range = 2,
+        /// <summary> The last bit reported no errors </summary>
+        no_bit_errors = 3
+    }
     #endregion
 
     #region Robot types

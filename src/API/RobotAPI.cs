@@ -224,12 +224,36 @@ namespace Server.API
             Send_message("date_time_set", new[] { now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second });
         }
 
+        /// <summary>
+        /// Start the bit test of that name in the input params table (or of that BitNormalNumber name)
+        /// </summary>
         public void Robot_start_bit(byte test_type, string test_name, Dictionary<int, string> param_to_change)
         {
+            BitTestInputParam test = Bit_input_params_table.Find(row => row.robot_type == (int)Manager.Robot_info.Robot_type && row.test_name == test_name);
+            Robot_start_bit(test_type, test?.test_id ?? Manager.Get_index_of_enum_value("BitNormalNumber", test_name), param_to_change);
         }
 
+        /// <summary>
+        /// Start a bit test: test type, test id, then the input values of its row in the input params table, param_to_change (input index -> new value) applied
+        /// </summary>
         public void Robot_start_bit(byte test_type, int test_id, Dictionary<int, string> param_to_change)
         {
+            Bit_test_id = test_id;
+            BitTestInputParam test = Bit_input_params_table.Find(row => row.robot_type == (int)Manager.Robot_info.Robot_type && row.test_id == test_id);
+            List<int> values = new List<int> { test_type, test_id };
+            if (test != null)
+                values.AddRange(test.input_params.Select((param, index) =>
+                    param_to_change != null && param_to_change.TryGetValue(index, out string new_value) && int.TryParse(new_value, out int value) ? value : param.param_value));
+            Send_message("bit", values);
+        }
+
+        /// <summary>
+        /// Send a request by its message id, its reply is kept in Response_info
+        /// </summary>
+        /// <returns>false if it could not be sent, or no reply came in time when waiting for it</returns>
+        public bool Robot_send_api_message(int message_id, List<int> values, bool wait_for_ack, int max_waiting_time)
+        {
+            return Send_message(message_id, values, wait_for_ack, max_waiting_time, null);
         }
 
         public void Robot_automatic_operation(List<byte> parameters)
@@ -405,8 +429,39 @@ namespace Server.API
             reply_received[message_id].Set();
         }
 
+        /// <summary>
+        /// Bit reply: status word at byte 6; from configuration Robot_Configuration_Arm on the count of the words that follow it at byte 8,
+        /// the number of inputs, errors and warnings (high word first), the input values and the output values, named from the bit tables
+        /// </summary>
         public virtual void Analyze_incoming_bit_message(byte[] incoming_packet)
         {
+            ApiParameterType[] api_parameters = Response_info[Manager.Get_robot_api_message_id("bit")].api_parameters;
+            api_parameters[0].parameter = GlobalFunctions.Convert_byte_array_to_ushort_value(incoming_packet, FRAME_HEADER_LENGTH);
+            if (Manager.Robot_info.Robot_configuration < Server.Robot.ConfigurationType.Robot_Configuration_Arm)
+            {
+                Manager.Test_result_handler(Bit_test_id, null, null, api_parameters[0].parameter, 0, false);
+                return;
+            }
+
+            int words_count = GlobalFunctions.Convert_byte_array_to_ushort_value(incoming_packet, FRAME_HEADER_LENGTH + 2);
+            for (int index = 0; index <= words_count && index + 1 < api_parameters.Length && FRAME_HEADER_LENGTH + 3 + index * 2 < incoming_packet.Length - 1; index++)
+                api_parameters[index + 1].parameter = GlobalFunctions.Convert_ushort_to_short(GlobalFunctions.Convert_byte_array_to_ushort_value(incoming_packet, FRAME_HEADER_LENGTH + 2 + index * 2));
+
+            int inputs_count = (int)Math.Max(0, api_parameters[2].parameter);
+            long errors = (api_parameters[3].parameter & 0xFFFF) << 16 | api_parameters[4].parameter & 0xFFFF;
+            long warnings = (api_parameters[5].parameter & 0xFFFF) << 16 | api_parameters[6].parameter & 0xFFFF;
+            List<string> names = new List<string> { "Number of output parameters", "Number of input parameters", "Test Errors", "Test Warnings" };
+            List<string> values = new List<string> { api_parameters[1].parameter.ToString(), inputs_count.ToString(), $"0X{errors:X}", $"0X{warnings:X}" };
+
+            // Input names start at the second input param of the table, the first one is not sent back
+            IEnumerable<string> input_names = Bit_input_params_table.Find(row => row.test_id == Bit_test_id && row.robot_type == (int)Manager.Robot_info.Robot_type)?.input_params.Skip(1).Take(inputs_count).Select(param => param.param_name);
+            IEnumerable<string> output_names = Bit_output_params_table.Find(row => row.test_id == Bit_test_id && row.robot_type == (int)Manager.Robot_info.Robot_type)?.output_param_names;
+            List<(string name, int slot)> named_slots = (input_names ?? new string[0]).Select((name, index) => (name, slot: 7 + index))
+                .Concat((output_names ?? new string[0]).Select((name, index) => (name, slot: 7 + inputs_count + index))).Where(item => item.slot < api_parameters.Length).ToList();
+            names.AddRange(named_slots.Select(item => item.name));
+            values.AddRange(named_slots.Select(item => api_parameters[item.slot].parameter.ToString()));
+
+            Manager.Test_result_handler(Bit_test_id, names, values, errors, warnings, true);
         }
 
         /// <summary>

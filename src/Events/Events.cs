@@ -59,6 +59,10 @@ namespace Server.Events
     public record OperationLogResponseEvent(object Operation_events_log, object Battery_run_time_log) : BaseEventArgs;
     public record LawnOptionsResponseEvent(object Lawn_options_table, object Lawn_options_info, object Lawn_options_alternative_info) : BaseEventArgs;
     public record BitTestInputsEvent(List<string> Param_names, List<string> Param_values) : BaseEventArgs;
+    public record BitResultEvent(int Test_id, List<string> Names, List<string> Values, long Errors, long Warnings, List<string> Error_messages) : BaseEventArgs;
+    /// <summary> A test command starts; a user_message command waits for one of its buttons </summary>
+    public record TestStepEvent(int Test_id, int Command_id, string Command_name, TestFunctions Command_function, DialogsUserButton Ok_button, DialogsUserButton Cancel_button) : BaseEventArgs;
+    public record TestResultEvent(int Test_id, bool Passed, bool Canceled, List<string> Result_names, List<string> Result_values, List<string> Failed_results) : BaseEventArgs;
     public record SoftwareUpdatesEvent(bool Check_Fail, bool Have_update, string Error_message, string Version) : BaseEventArgs;
     public record UserMessageEvent(string Header, string Message, string Image_path) : BaseEventArgs;
     public record UserNotificationEvent(int Notification_number, List<string> Notification_messages) : BaseEventArgs;
