@@ -54,7 +54,7 @@ public static class GlobalVariables
         /// <summary> Show User_message and Image_path and wait for the user's button (none when both button texts are None) </summary>
         user_message = 0,
         /// <summary> Send Api_message_id (bit: Api_test_type, Api_test_id), Parameters_to_change "index:value,...";
-        /// when Wait_for_result wait Delay ms for the reply, again Max_communication_retry times, and analyze its results </summary>
+        /// when Wait_for_result wait Delay ms (0: 500) for the reply, again Max_communication_retry times, and analyze its results </summary>
         api_message = 1,
         /// <summary> Wait Delay ms </summary>
         delay = 2,
