@@ -28,7 +28,7 @@ namespace Server.Tests
             Assert.Equal("Internet Connection OK|Remote Server Http Connection OK|Remote Server ftp Connection OK|SQL Connection OK|", report.Replace(System.Environment.NewLine, "|"));
             Assert.True(new[] { Bit_input_params_table.Count, Bit_output_params_table.Count, Bit_test_error_messages_table.Count, Robot_models_table.Count, Software_version_table.Count, Tests_type_table.Count, Debug_info_Table.Count }.All(count => count > 0));
             Assert.NotEmpty(Tests_type_table[0].Test_commands.SelectMany(command => command.Test_Results));
-            fixture.Wait_for<ServerConnectionEvent>(item => item.Sql_connection == true && item.Software_version_table.Count == 3 && item.Health_check == report);
+            fixture.Wait_for<ServerConnectionEvent>(item => item.Sql_connection == true && item.Software_version_table == Software_version_table && item.Health_check == report);
             fixture.Wait_for<UserNotificationEvent>();
         }
 
