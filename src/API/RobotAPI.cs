@@ -24,6 +24,18 @@ namespace Server.API
         public enum Robot3ModelNumber { RX100 = 1, RX600 = 2, KX1000 = 3, RX1000 = 4 }
         public enum Robot3PriorityModelNumber { RX100_RX600 = 10, KX1000 = 11, RX1000 = 12 }
 
+        /// <summary> Indexes of the telemetry reply, the same for every robot </summary>
+        public enum TelemetryId
+        {
+            battery_voltage = 0, drive_left_pwm = 1, drive_right_pwm = 2, drive_left_direction = 3, robot_model = 4, software_version_test_id = 5,
+            drive_right_direction = 6, mow_left_pwm = 7, mow_right_pwm = 8, mow_left_direction = 9, mow_right_direction = 10, mow_time = 11,
+            robot_date = 12, robot_time = 13, last_button = 14, automatic_operation = 15, final_test_enable = 16, sleep_counter = 17,
+            keep_alive_count = 18
+        }
+
+        /// <summary> Indexes of the analog data reply </summary>
+        public enum AnalogDataId { battery_current = 0, drive_left_current = 1, drive_right_current = 2, mow_current = 3, temperature = 4 }
+
         public List<ResponseInfoType> Response_info => Manager.Response_info;
         protected int Bit_test_id;
         public static long Requested_eeprom_param_value;
@@ -65,14 +77,20 @@ namespace Server.API
         }
 
         #region Enums
+        /// <summary> An enum of the robot's API, or of this class when it is the same for every robot </summary>
+        Type Nested_enum(string enum_name)
+        {
+            return GetType().GetNestedType(enum_name) ?? typeof(RobotAPI).GetNestedType(enum_name);
+        }
+
         IEnumerable<int> Enum_values(string enum_name)
         {
-            return Enum.GetValues(GetType().GetNestedType(enum_name)).Cast<int>();
+            return Enum.GetValues(Nested_enum(enum_name)).Cast<int>();
         }
 
         Dictionary<int, string> Get_enum_names(string enum_name)
         {
-            Type enum_type = GetType().GetNestedType(enum_name);
+            Type enum_type = Nested_enum(enum_name);
             return Enum_values(enum_name).ToDictionary(value => value, value => Enum.GetName(enum_type, value));
         }
 

@@ -44,17 +44,5 @@ namespace Server.API
 
         /// <summary> Values are the test ids of the bit tests table </summary>
         public enum BitNormalNumber { bit_drive_motors = 1, bit_mow_motor = 2 }
-
-        /// <summary> Indexes of the telemetry reply </summary>
-        public enum TelemetryId
-        {
-            battery_voltage = 0, drive_left_pwm = 1, drive_right_pwm = 2, drive_left_direction = 3, robot_model = 4, software_version_test_id = 5,
-            drive_right_direction = 6, mow_left_pwm = 7, mow_right_pwm = 8, mow_left_direction = 9, mow_right_direction = 10, mow_time = 11,
-            robot_date = 12, robot_time = 13, last_button = 14, automatic_operation = 15, final_test_enable = 16, sleep_counter = 17,
-            keep_alive_count = 18
-        }
-
-        /// <summary> Indexes of the analog data reply </summary>
-        public enum AnalogDataId { battery_current = 0, drive_left_current = 1, drive_right_current = 2, mow_current = 3, temperature = 4 }
     }
 }
