@@ -143,7 +143,7 @@ namespace Server.API
         }
 
         /// <summary>
-        /// Reads one LIST line, Unix or DOS style; false when it is neither.
+        /// Reads one Unix style LIST line: "-rw-r--r-- 1 user group 4000 Jan 01 12:00 name"; false when it is not one.
         /// </summary>
         static bool Parse_listing_line(string line, out string name, out bool is_folder, out long size)
         {
@@ -152,25 +152,12 @@ namespace Server.API
             size = 0;
 
             string[] fields = line.Split((char[])null, 9, StringSplitOptions.RemoveEmptyEntries);
-            if (fields.Length == 9 && (line[0] == 'd' || line[0] == '-'))
-            {
-                // Unix style: "-rw-r--r-- 1 user group 4000 Jan 01 12:00 name"
-                name = fields[8];
-                is_folder = line[0] == 'd';
-                long.TryParse(fields[4], out size);
-                return true;
-            }
-
-            fields = line.Split((char[])null, 4, StringSplitOptions.RemoveEmptyEntries);
-            if (fields.Length == 4 && char.IsDigit(line[0]))
-            {
-                // DOS style: "01-31-24  10:00AM  <DIR>  name" or "01-31-24  10:00AM  4000  name"
-                name = fields[3];
-                is_folder = fields[2] == "<DIR>";
-                long.TryParse(fields[2], out size);
-                return true;
-            }
-            return false;
+            if (fields.Length != 9 || (line[0] != 'd' && line[0] != '-'))
+                return false;
+            name = fields[8];
+            is_folder = line[0] == 'd';
+            long.TryParse(fields[4], out size);
+            return true;
         }
 
         /// <summary>

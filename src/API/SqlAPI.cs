@@ -21,8 +21,6 @@ namespace Server.API
 
         const int CONNECT_TIMEOUT_SECONDS = 5;
 
-        readonly ConnectionType connection_type;
-
         /// <summary>
         /// Server address: host, instance and port, e.g. "host\\INSTANCE,1010".
         /// </summary>
@@ -43,9 +41,11 @@ namespace Server.API
         /// </summary>
         public string Database_initial_catalog { get; set; }
 
+        /// <summary>
+        /// SQL authentication, the only connection type, logs in with Database_username and Database_password
+        /// </summary>
         public SqlAPI(ConnectionType connection_type)
         {
-            this.connection_type = connection_type;
         }
 
         /// <summary>
@@ -88,20 +88,15 @@ namespace Server.API
 
         string Get_connection_string()
         {
-            switch (connection_type)
+            SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder
             {
-                case ConnectionType.SQL_AUTHENTICATION:
-                default:
-                    SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder
-                    {
-                        DataSource = Database_path,
-                        InitialCatalog = Database_initial_catalog,
-                        UserID = Database_username,
-                        Password = Database_password,
-                        ConnectTimeout = CONNECT_TIMEOUT_SECONDS
-                    };
-                    return builder.ConnectionString;
-            }
+                DataSource = Database_path,
+                InitialCatalog = Database_initial_catalog,
+                UserID = Database_username,
+                Password = Database_password,
+                ConnectTimeout = CONNECT_TIMEOUT_SECONDS
+            };
+            return builder.ConnectionString;
         }
     }
 }
