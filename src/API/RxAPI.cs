@@ -44,5 +44,17 @@ namespace Server.API
 
         /// <summary> Values are the test ids of the bit tests table </summary>
         public enum BitNormalNumber { bit_drive_motors = 1, bit_mow_motor = 2 }
+
+        /// <summary>
+        /// Overrides function from the RobotAPI base class, it analyzes incoming eeprom string get message from the robot
+        /// </summary>
+        public override void Analyze_incoming_eeprom_string_get_message(byte[] incoming_packet)
+        {
+            base.Analyze_incoming_eeprom_string_get_message(incoming_packet);
+            Manager.Robot_info.Robot_serial_number = Response_info[9].api_parameters[1].parameter_string;
+            Manager.Robot_info.Mainboard_serial_number = Response_info[9].api_parameters[2].parameter_string;
+            Manager.Robot_info.Mainboard_version_name = Response_info[9].api_parameters[0].parameter_string;
+            Manager.last_mainboard_serial = Response_info[9].api_parameters[2].parameter_string;
+        }
     }
 }

@@ -60,6 +60,8 @@ namespace Server.Tests
         public void Mainboard_replacement_writes_the_approved_robot_parameters(string robot_type, string robot_arguments, string software_model, long software_version)
         {
             Manager.Check_network_connection();
+            // As in a new session: no mainboard serial is known before the robot's EEPROM strings are read
+            Manager.Robot_info.Mainboard_serial_number = null;
             fixture.Connect_robot(robot_type, robot_arguments);
             fixture.Clear_events();
 
@@ -68,6 +70,7 @@ namespace Server.Tests
             MainboardReplecementEvent replacement = fixture.Wait_for<MainboardReplecementEvent>(timeout: 60000);
             Assert.StartsWith("Software model: " + software_model + " was updated", replacement.Message);
             Assert.Contains("Replacement procedure was: Successful", replacement.Message);
+            Assert.Equal("MB-000777", Manager.Robot_info.Mainboard_serial_number);
             Assert.Equal(software_version, Manager.Get_robot_eeprom_parameter_value_by_index(0));
             Manager.Robot_api.Robot_get_eeprom_string(1, true, 500);
             Assert.Equal(robot_type + "-000123", Manager.Get_robot_eeprom_string_value_by_id(1));
