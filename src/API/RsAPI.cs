@@ -56,8 +56,8 @@ namespace Server.API {
                     if (param.test_id == Bit_test_id &&
                         param.robot_type == (int)Manager.Robot_info.Robot_type) {
                         // Names come from input_params[i + 1], so that list is offset by one from
-                        // the value slots, which start at 7.
-                        for (var i = 0; i < num_input_params && 7 + i < bit_parameter_count; i++) {
+                        // the value slots, which start at 7; inputs beyond the named ones are left out.
+                        for (var i = 0; i < num_input_params && i + 1 < param.input_params.Count && 7 + i < bit_parameter_count; i++) {
                             display_parts.Add(param.input_params[i + 1].param_name);
                             display_values.Add(Response_info[Manager.Get_robot_api_message_id("bit")].api_parameters[7 + i].parameter.ToString());
                         }

@@ -85,6 +85,13 @@ namespace Server.Tests
             Assert.Equal(new[] { "Left drive motor over current", "Drive wheel speed out of range" }, result.Error_messages);
             Assert.Equal(sends_counts ? "Number of output parameters=10 Number of input parameters=2 Test Errors=0X9 Test Warnings=0X1 Left Motor Speed=120 Right Motor Speed=50 Left Motor Current=1200 Right Motor Current=500 Wheel Speed=70" : "",
                 string.Join(" ", result.Names.Zip(result.Values, (name, value) => name + "=" + value)));
+
+            // The robot reports one input more than the table names: that input is left out, the outputs still follow
+            fixture.Clear_events();
+            Manager.Robot_api.Robot_send_api_message(Manager.Get_robot_api_message_id("bit"), new List<int> { 0, 1, 5, 120, 50, 7 }, false, 0);
+            result = fixture.Wait_for<BitResultEvent>();
+            Assert.Equal(sends_counts ? "Number of output parameters=11 Number of input parameters=3 Test Errors=0X9 Test Warnings=0X1 Left Motor Speed=120 Right Motor Speed=50 Left Motor Current=1200 Right Motor Current=500 Wheel Speed=70" : "",
+                string.Join(" ", result.Names.Zip(result.Values, (name, value) => name + "=" + value)));
         }
 
         [Theory]
