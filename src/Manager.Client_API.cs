@@ -478,7 +478,7 @@ namespace Server
 
 
                 try { files = ftp_api.Get_all_files(Ftp_robotools_folder_path + @"Software Versions/"); }
-                catch (Exception) { Sql_connection = false; Publish(new ServerConnectionEvent(Tests_type_table, Software_version_table, "FTP Connection Failed", Sql_connection)); }
+                catch (Exception) { files.Clear(); Sql_connection = false; Publish(new ServerConnectionEvent(Tests_type_table, Software_version_table, "FTP Connection Failed", Sql_connection)); }
 
                 foreach (var file in files)
                 {
@@ -493,7 +493,7 @@ namespace Server
 
 
                 try { files = ftp_api.Get_all_files(Ftp_robotools_folder_path + @"Buttons Icon/"); }
-                catch (Exception) { Sql_connection = false; Publish(new ServerConnectionEvent(Tests_type_table, Software_version_table, "FTP Connection Failed", Sql_connection)); }
+                catch (Exception) { files.Clear(); Sql_connection = false; Publish(new ServerConnectionEvent(Tests_type_table, Software_version_table, "FTP Connection Failed", Sql_connection)); }
 
                 foreach (var file in files)
                 {
@@ -507,7 +507,7 @@ namespace Server
                 }
 
                 try { files = ftp_api.Get_files(Ftp_robotools_folder_path); }
-                catch (Exception) { Sql_connection = false; Publish(new ServerConnectionEvent(Tests_type_table, Software_version_table, "FTP Connection Failed", Sql_connection)); }
+                catch (Exception) { files.Clear(); Sql_connection = false; Publish(new ServerConnectionEvent(Tests_type_table, Software_version_table, "FTP Connection Failed", Sql_connection)); }
 
                 foreach (var file in files)
                 {
@@ -530,6 +530,12 @@ namespace Server
         {
             if (start_connection)
             {
+                if (robot_serial == string.Empty || station_name == string.Empty)
+                {
+                    Show_user_message("Remote Access", "Please enter a vaild robot serial and station name");
+                    return;
+                }
+
                 Search_robot_enable = false;
 
                 Robot_enable_keep_alive(false);
@@ -541,12 +547,6 @@ namespace Server
                     Robot_api.Robot_communication_device.Close();
                 Devices[0].Connection_type = ConnectionType.Http_client;
                 Robot_api.Set_Connection_Type(Devices[0].Connection_type);
-
-                if (robot_serial == string.Empty || station_name == string.Empty)
-                {
-                    Show_user_message("Remote Access", "Please enter a vaild robot serial and station name");
-                    return;
-                }
 
                 var session_id = Server.Properties.Settings.Default.Remote_access_session_id;
                 Add_data_to_log("Remote Access",
@@ -646,7 +646,7 @@ namespace Server
                 {
                     foreach (var item in Software_version_table)
                     {
-                        if (Robot_info.Software_release_id == item.software_version_release_id)
+                        if (Robot_info.Robot_type.GetHashCode() == item.Robot_type)
                         {
                             if (Robot_info.Software_release_id != item.software_version_release_id
                                 || (Robot_info.Software_release_id == item.software_version_release_id && Robot_info.Software_test_id != item.software_version_test_id))

@@ -46,7 +46,9 @@ namespace Server.Tests
             fixture.Clear_events();
             Manager.Remote_access(true, "", "Station 1");
             fixture.Wait_for<UserMessageEvent>(item => item.Message == "Please enter a vaild robot serial and station name");
-            Manager.Remote_access(false, "", "");
+            // Nothing was started: the robot stays on its serial port
+            Assert.IsType<SerialPortDevice>(Manager.Robot_api.Robot_communication_device);
+            Assert.True(Manager.Get_robot_telemetry());
 
             Manager.Remote_access(true, "RS-999999", "Station 1");
             fixture.Wait_for<RemoteAccessEvent>(item => !item.Connected && item.Robot_serial_number == "RS-999999");

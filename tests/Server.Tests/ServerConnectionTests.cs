@@ -77,6 +77,12 @@ namespace Server.Tests
             Assert.True(Manager.Check_robot_validation(null, 3, 7));
             Assert.False(Manager.Check_robot_validation(null, 3, 8, 5));
 
+            // An older release than the table's: the newest one of the robot type is offered
+            fixture.Connect_robot("RS", "--release 2");
+            fixture.Clear_events();
+            Manager.Check_for_software_update();
+            fixture.Wait_for<SoftwareUpdatesEvent>(item => item.Have_update && item.Version == "3.8");
+
             fixture.Connect_robot("RC");
             Assert.Equal(3, Manager.Get_robot_configuration());
             Manager.Check_for_software_update();
