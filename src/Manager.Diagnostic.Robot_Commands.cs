@@ -86,12 +86,12 @@ namespace Server
 
             while (number_of_params_received < eeprom_params_number - first_param_index + 1 && retries != 0)
             {
-                short last_param = (short)Math.Min(number_of_params_received + 35, eeprom_params_number);
+                short last_param = (short)Math.Min(first_param_index + number_of_params_received + 35, eeprom_params_number);
                 Robot_api.Robot_get_eeprom_params(api_message_id, (short)(first_param_index + number_of_params_received), last_param, get_default_params, false, SHORT_TIME_FOR_ROBOT_RESPONSE);
                 if (Robot_api.Eeprom_params_received.WaitOne(TIME_FOR_ROBOT_RESPONSE))
                 {
                     int temp_params_num_received = (int)Response_info[api_message_id].api_parameters[0].parameter;
-                    if (temp_params_num_received < last_param - number_of_params_received)
+                    if (temp_params_num_received < last_param - first_param_index - number_of_params_received)
                     {
                         retries--;
                     }
@@ -129,9 +129,9 @@ namespace Server
             GlobalVariables.Received_all_robot_settings = false;
             bool string_success = Get_robot_eeprom_strings(0, -1);
             Thread.Sleep(10);
-            bool default_param_success = Get_robot_eeprom_parameters(true, 0, -1, -1);
+            bool default_param_success = Get_robot_eeprom_parameters(true, 0, -1);
             Thread.Sleep(10);
-            bool param_success = Get_robot_eeprom_parameters(false, 0, -1, -1);
+            bool param_success = Get_robot_eeprom_parameters(false, 0, -1);
 
             if (string_success & param_success & default_param_success)
             {
@@ -833,16 +833,28 @@ namespace Server
                 if (!File.Exists(software_version_local_full_path))
                 {
                     long server_software_version_size = 0;
-                    await File_download_http(Robot_info.Software_update_version_path, software_version_local_full_path);
-                    server_software_version_size = new System.IO.FileInfo(software_version_local_full_path).Length;
+                    try
+                    {
+                        await File_download_http(Robot_info.Software_update_version_path, software_version_local_full_path);
+                        server_software_version_size = new System.IO.FileInfo(software_version_local_full_path).Length;
+                    }
+                    catch (Exception ex) { Catch_exception(ex); }
                     if (server_software_version_size == 0)
+                    {
+                        // keep no empty file: a later call would take it as downloaded and burn it
+                        if (File.Exists(software_version_local_full_path))
+                            File.Delete(software_version_local_full_path);
                         Publish(new UpdateProgressBarEvent(ProccesState.file_download, 0, "Can't Find the file in the server, Please check your FTP connection."));
+                    }
                     else
                         Publish(new UpdateProgressBarEvent(ProccesState.file_download, 0, "Download Burning File"));
                 }
                 path = software_version_local_full_path;
             }
-            Burn_new_software_verion(robot_type, baud_rate, path,com_port);
+            if (File.Exists(path))
+                Burn_new_software_verion(robot_type, baud_rate, path,com_port);
+            else
+                Publish(new BurningResponseEvent(false, "Can't Find the file " + path));
             Robot_enable_periodic_communication(true);
             Get_robot_eeprom_strings(0, 3);
         }

@@ -84,7 +84,15 @@ namespace Server.Tests
             Manager.Robot_burnning(RobotType.RC_robot, "19200");
 
             fixture.Wait_for<UpdateProgressBarEvent>(item => item.Message.StartsWith("Can't Find the file in the server"));
-            fixture.Wait_for<BurningResponseEvent>(item => !item.Success, 30000);
+            fixture.Wait_for<BurningResponseEvent>(item => !item.Success && item.Message.StartsWith("Can't Find the file"), 30000);
+            // No empty file is kept: the next burn downloads again
+            Assert.False(File.Exists(FILES_FOLDER + "Software Versions\\missing.bin"));
+
+            // A server that can't be reached fails the same way
+            fixture.Clear_events();
+            Manager.Robot_info.Software_update_version_path = "http://fileserver-b.example/rt/Files/Software Versions/missing.bin";
+            Manager.Robot_burnning(RobotType.RC_robot, "19200");
+            fixture.Wait_for<BurningResponseEvent>(item => !item.Success && item.Message.StartsWith("Can't Find the file"), 30000);
         }
     }
 }

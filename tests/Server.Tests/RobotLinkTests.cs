@@ -125,6 +125,13 @@ namespace Server.Tests
             Received_all_robot_settings = false;
             Manager.Robot_enable_get_settings();
             Assert.True(ManagerFixture.Wait_until(() => Received_all_robot_settings, 20000));
+
+            // A robot that stops answering: the retries run out and the background task goes on
+            fixture.Stop("robot");
+            Received_all_robot_settings = true;
+            Manager.Robot_enable_get_settings();
+            Assert.True(ManagerFixture.Wait_until(() => !Manager.Robot_get_setting_enable, 40000));
+            Assert.False(Received_all_robot_settings);
         }
 
         [Fact]
