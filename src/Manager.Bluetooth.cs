@@ -46,6 +46,10 @@ namespace Server
 
                     file_download_attempts++;
                 } while (local_file_size != server_file_size && file_download_attempts != 3);
+
+                // keep no empty or truncated file: a later call would take it as downloaded
+                if (server_file_size == 0 || local_file_size != server_file_size)
+                    File.Delete(software_version_local_full_path);
             }
         }
         static bool Check_sql_connection(string db_path, string user_name, string pass, string port)
@@ -151,7 +155,7 @@ namespace Server
                     Thread.Sleep(50);
                 }
 
-                path.Replace(@"\\", "\\");
+                path = path.Replace(@"\\", "\\");
 
                 par[0] = "False";       //IsAuto - True/False 
                 par[1] = path;          //File Path
