@@ -811,9 +811,8 @@ namespace Server
 
         public static int Get_max_value_of_enum(string type)
         {
-            Type bitnum_fly = Type.GetType(Robot_api.GetType().ToString() + "+" + type);
-            int value = Enum.GetValues(bitnum_fly).Cast<int>().Max();
-            return value;
+            Type enum_type = Type.GetType(Robot_api.GetType().ToString() + "+" + type);
+            return Enum.GetValues(enum_type).Cast<int>().Max();
         }
 
         #endregion

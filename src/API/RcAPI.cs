@@ -12,19 +12,19 @@ namespace Server.API
         /// </summary>
         public override void Analyze_incoming_bit_message(byte[] incoming_packet)
         {
-            // Slot 0 holds the word at byte offset 6; when the robot is not configured as an arm,
+            // Slot 0 holds the word at byte offset 6; below configuration Robot_Configuration_Arm,
             // this single value is reported as the error code.
             Response_info[Manager.Get_robot_api_message_id("bit")].api_parameters[0].parameter = GlobalFunctions.Convert_byte_array_to_ushort_value(incoming_packet, 6);
 
             if (Manager.Robot_info.Robot_configuration >= Server.Robot.ConfigurationType.Robot_Configuration_Arm)
             {
-                int num_arm_joints = GlobalFunctions.Convert_byte_array_to_ushort_value(incoming_packet, 8);
+                int num_output_sets = GlobalFunctions.Convert_byte_array_to_ushort_value(incoming_packet, 8);
                 int num_bit_params = Response_info[Manager.Get_robot_api_message_id("bit")].api_parameters.Length;
-                // The loop is bounded three ways: by the joint count read from the packet, by the
+                // The loop is bounded three ways: by the output set count read from the packet, by the
                 // parameter slots available, and by the packet length. The count is taken
-                // inclusively (i <= num_arm_joints), so one more word than that count is read
+                // inclusively (i <= num_output_sets), so one more word than that count is read
                 // whenever the other two bounds allow it.
-                for (int i = 0; i <= num_arm_joints && i + 1 < num_bit_params && 8 + (i * 2) + 1 < incoming_packet.Length; i++)
+                for (int i = 0; i <= num_output_sets && i + 1 < num_bit_params && 8 + (i * 2) + 1 < incoming_packet.Length; i++)
                 {
                     Response_info[Manager.Get_robot_api_message_id("bit")].api_parameters[i + 1].parameter =
                         GlobalFunctions.Convert_ushort_to_short(GlobalFunctions.Convert_byte_array_to_ushort_value(incoming_packet, 8 + (i * 2)));
