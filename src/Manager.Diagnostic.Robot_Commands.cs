@@ -195,7 +195,7 @@ namespace Server
                 Robot_api.Robot_get_telemetry();
                 if (Api_params_returned.WaitOne(SHORT_TIME_FOR_ROBOT_RESPONSE))
                 {
-                    Robot_info.Software_test_id = (int)Response_info[2].api_parameters[GlobalVariables.Telemetry_data_dictionary["software_version_test_id"]].parameter;
+                    Robot_info.Software_test_id = (int)Response_info[Get_robot_api_message_id("telemetry")].api_parameters[GlobalVariables.Telemetry_data_dictionary["software_version_test_id"]].parameter;
                     Publish(new TelemetryResponseEvent(Response_info, GlobalVariables.Telemetry_data_dictionary));
                     return true;
                 }

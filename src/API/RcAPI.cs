@@ -102,12 +102,12 @@ namespace Server.API
         public override void Analyze_incoming_eeprom_string_get_message(byte[] incoming_packet)
         {
             base.Analyze_incoming_eeprom_string_get_message(incoming_packet);
-            // The slots used here are fixed positions in entry 9, which the base call fills first,
-            // so the base call must run before these reads.
-            Manager.Robot_info.Robot_serial_number = Response_info[9].api_parameters[1].parameter_string;
-            Manager.Robot_info.Mainboard_serial_number = Response_info[9].api_parameters[2].parameter_string;
-            Manager.Robot_info.Mainboard_version_name = Response_info[9].api_parameters[0].parameter_string;
-            Manager.last_mainboard_serial = Response_info[9].api_parameters[2].parameter_string;
+            // The slots used here are fixed positions in the eeprom_string_get entry, which the base
+            // call fills first, so the base call must run before these reads.
+            Manager.Robot_info.Robot_serial_number = Response_info[Manager.Get_robot_api_message_id("eeprom_string_get")].api_parameters[1].parameter_string;
+            Manager.Robot_info.Mainboard_serial_number = Response_info[Manager.Get_robot_api_message_id("eeprom_string_get")].api_parameters[2].parameter_string;
+            Manager.Robot_info.Mainboard_version_name = Response_info[Manager.Get_robot_api_message_id("eeprom_string_get")].api_parameters[0].parameter_string;
+            Manager.last_mainboard_serial = Response_info[Manager.Get_robot_api_message_id("eeprom_string_get")].api_parameters[2].parameter_string;
         }
     }
 }

@@ -9,13 +9,13 @@ namespace Server.API {
         /// </summary>
         /// <param name="incoming_packet">The incoming packet.</param>
         public override void Analyze_incoming_bit_message(byte[] incoming_packet) {
-            // Slot 0 holds the raw word at offset 6. Below configuration 3 that word alone is
-            // passed on as the result.
+            // Slot 0 holds the raw word at offset 6. Below configuration Robot_Configuration_Arm that
+            // word alone is passed on as the result.
             Response_info[Manager.Get_robot_api_message_id("bit")].api_parameters[0].parameter = GlobalFunctions.Convert_byte_array_to_ushort_value(incoming_packet, 6);
 
-            // Only configuration 3 and above send counts, flags and named values after the status
-            // word.
-            if (Manager.Robot_info.Robot_configuration >= 3) {
+            // Only configuration Robot_Configuration_Arm and above send counts, flags and named values
+            // after the status word.
+            if (Manager.Robot_info.Robot_configuration >= Server.Robot.ConfigurationType.Robot_Configuration_Arm) {
                 // Get number of output sets
                 var num_output_sets =
                     GlobalFunctions.Convert_byte_array_to_ushort_value(incoming_packet, 8);
@@ -93,12 +93,12 @@ namespace Server.API {
         /// <param name="incoming_packet">The incoming packet.</param>
         public override void Analyze_incoming_eeprom_string_get_message(byte[] incoming_packet) {
             base.Analyze_incoming_eeprom_string_get_message(incoming_packet);
-            // Response_info entry 9 is read after the base class has parsed the packet, so the
+            // The eeprom_string_get entry is read after the base class has parsed the packet, so the
             // base call must come first.
-            Manager.Robot_info.Robot_serial_number = Response_info[9].api_parameters[1].parameter_string;
-            Manager.Robot_info.Mainboard_serial_number = Response_info[9].api_parameters[2].parameter_string;
-            Manager.Robot_info.Mainboard_version_name = Response_info[9].api_parameters[0].parameter_string;
-            Manager.last_mainboard_serial = Response_info[9].api_parameters[2].parameter_string;
+            Manager.Robot_info.Robot_serial_number = Response_info[Manager.Get_robot_api_message_id("eeprom_string_get")].api_parameters[1].parameter_string;
+            Manager.Robot_info.Mainboard_serial_number = Response_info[Manager.Get_robot_api_message_id("eeprom_string_get")].api_parameters[2].parameter_string;
+            Manager.Robot_info.Mainboard_version_name = Response_info[Manager.Get_robot_api_message_id("eeprom_string_get")].api_parameters[0].parameter_string;
+            Manager.last_mainboard_serial = Response_info[Manager.Get_robot_api_message_id("eeprom_string_get")].api_parameters[2].parameter_string;
         }
     }
 }
