@@ -56,7 +56,7 @@ namespace Server
                 case DeviceType.Robot:
                     Robot_api = RsAPI.Instance(connection_type);
                     Robot_api.Device_type = deviceType;
-                    Devices.Add((DeviceTypeAPI)Robot_api);
+                    Devices.Add(Robot_api);
                     break;
             }
         }
@@ -232,7 +232,7 @@ namespace Server
             if (Server.Properties.Settings.Default.Last_used_com_ports.Count == 0)
             {
                 if (Robot_api.Robot_communication_device.Get_ports_name().Count > 0)
-                    Server.Properties.Settings.Default.Last_used_com_ports.Add(Robot_api.Robot_communication_device.Get_ports_name()[0].ToString());
+                    Server.Properties.Settings.Default.Last_used_com_ports.Add(Robot_api.Robot_communication_device.Get_ports_name()[0]);
                 else
                     Server.Properties.Settings.Default.Last_used_com_ports.Add("COM1");
 
@@ -302,7 +302,7 @@ namespace Server
             server_settings_info.update_version_baud_rate = Server.Properties.Settings.Default.update_version_baud_rate;
 
             Server.Properties.Settings.Default.Last_used_com_ports.CopyTo(ports_array, 0);
-            server_settings_info.Last_used_com_ports = ports_array.ToList<string>();
+            server_settings_info.Last_used_com_ports = ports_array.ToList();
             server_settings_info.distance_format_feet = Server.Properties.Settings.Default.distance_format_feet;
             server_settings_info.time_format_twelve_hours = Server.Properties.Settings.Default.time_format_twelve_hours;
 
@@ -646,7 +646,7 @@ namespace Server
                 {
                     foreach (var item in Software_version_table)
                     {
-                        if (Robot_info.Robot_type.GetHashCode() == item.Robot_type)
+                        if ((int)Robot_info.Robot_type == item.Robot_type)
                         {
                             if (Robot_info.Software_release_id != item.software_version_release_id
                                 || (Robot_info.Software_release_id == item.software_version_release_id && Robot_info.Software_test_id != item.software_version_test_id))
@@ -667,11 +667,11 @@ namespace Server
 
                     foreach (var product_line in Software_version_table)
                     {
-                        if (Robot_info.Robot_type.GetHashCode() == product_line.Robot_type)
+                        if ((int)Robot_info.Robot_type == product_line.Robot_type)
                         {
                             foreach (var current_main_board_version in product_line.Mainboard_versions)
                             {
-                                if (Robot_info.Mainboard_version.GetHashCode() == current_main_board_version)
+                                if (Robot_info.Mainboard_version == current_main_board_version)
                                 {
                                     if (Robot_info.Software_release_id != product_line.software_version_release_id
                                     || (Robot_info.Software_release_id == product_line.software_version_release_id && Robot_info.Software_test_id != product_line.software_version_test_id))

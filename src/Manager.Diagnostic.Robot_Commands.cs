@@ -44,7 +44,7 @@ namespace Server
 
                 if (Robot_api.Eeprom_params_received.WaitOne(TIME_FOR_ROBOT_RESPONSE))
                 {
-                    Publish(new EepromParameterResponseEvent(param_index, API.RobotAPI.Requested_eeprom_param_value, Get_robot_eeprom_param_names()[param_index].ToString()));
+                    Publish(new EepromParameterResponseEvent(param_index, API.RobotAPI.Requested_eeprom_param_value, Get_robot_eeprom_param_names()[param_index]));
                     success = true;
                     break;
                 }
@@ -533,7 +533,7 @@ namespace Server
                 if (Robot_info.Robot_type == RobotType.RX_robot)
                 {
                     Thread.Sleep(200);
-                    Robot_api.Robot_automatic_operation(new List<byte> { (byte)0 });
+                    Robot_api.Robot_automatic_operation(new List<byte> { 0 });
                 }
 
             }
@@ -694,7 +694,7 @@ namespace Server
 
                 int param_id_sn = Get_index_of_enum_value("EepromParameterId", "API_EEPROM_PARAM_ID_SOFTWARE_VERSION");
                 uint param_val_sn = uint.Parse(result);
-                if (!Robot_api.Robot_set_eeprom_param((byte)param_id_sn, param_val_sn))
+                if (!Robot_api.Robot_set_eeprom_param(param_id_sn, param_val_sn))
                 {
                     result = "eeprom set problem - Check communication with robot";
                     Publish(new MainboardReplecementEvent(result, false, false));

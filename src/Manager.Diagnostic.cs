@@ -99,7 +99,7 @@ namespace Server
             Robot_connection_thread_pause_event.Reset();
 
             Check_for_user_setting_exist();
-            Search_robot_com_ports = new List<string>() { Server.Properties.Settings.Default.Last_used_com_ports[0].ToString() };
+            Search_robot_com_ports = new List<string>() { Server.Properties.Settings.Default.Last_used_com_ports[0] };
             Create_local_Files();
             Load_dealer_info();
             Server_settings = Get_server_settings_info();
@@ -450,7 +450,7 @@ namespace Server
                 {
                     foreach (var product_line in GlobalVariables.Software_version_table)
                     {
-                        if (Robot_info.Robot_type.GetHashCode() == product_line.Robot_type)
+                        if ((int)Robot_info.Robot_type == product_line.Robot_type)
                         {
                             foreach (var current_main_board_version in product_line.Mainboard_versions)
                             {
@@ -488,7 +488,7 @@ namespace Server
                 (short)Get_index_of_enum_value("EepromParameterId", "API_EEPROM_PARAM_ID_DEBUG_MISC_BITMAP"));
             robot_debug_bitmap = (uint)API.RobotAPI.Requested_eeprom_param_value;
 
-            string health_check = Check_network_connection();
+            Check_network_connection();
 
             Manager.Publish(new RemoteAccessEvent(false, Server.Properties.Settings.Default.Remote_access_staion_name, Server.Properties.Settings.Default.Remote_access_session_id, Server.Properties.Settings.Default.Remote_access_robot_serial_number));
             Thread.Sleep(300);

@@ -499,9 +499,9 @@ namespace Server
                 if (!(current_row["Result Index"] is DBNull))
                     test_result.Result_index = (int)current_row["Result Index"];
                 if (!(current_row["Min Expected Value"] is DBNull))
-                    test_result.Min_expected_value = (double)(int)current_row["Min Expected Value"];
+                    test_result.Min_expected_value = (int)current_row["Min Expected Value"];
                 if (!(current_row["Max Expected Value"] is DBNull))
-                    test_result.Max_expected_value = (double)(int)current_row["Max Expected Value"];
+                    test_result.Max_expected_value = (int)current_row["Max Expected Value"];
                 if (!(current_row["Analize Function"] is DBNull))
                     test_result.Analize_function = (ResultAnalizeFunction)current_row["Analize Function"];
                 if (!(current_row["Sampling Time"] is DBNull))
