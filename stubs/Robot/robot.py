@@ -441,6 +441,8 @@ class Relay(http.server.ThreadingHTTPServer):
 
 
 class RelayHandler(http.server.BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"
+
     def answer(self, status, body=b""):
         self.send_response(status)
         self.send_header("Content-Length", str(len(body)))
